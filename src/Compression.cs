@@ -13,7 +13,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using icsharpcodezip=ICSharpCode.SharpZipLib.GZip;
 using System.Threading.Tasks;
 using System.Threading;
-using Practice;
 using GarmeTor.Diagnostics;
 
 namespace GarmeTor

@@ -4,7 +4,6 @@ using System.Management;
 using System.Reflection;
 using System.Text;
 using System.Security.Principal;
-using Setup;
 using GarmeTor.Data;
 using System.Data.SqlClient;
 

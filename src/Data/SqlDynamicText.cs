@@ -44,7 +44,7 @@ namespace GarmeTor.Data
         {
             get
             {
-                return new SqlProcedureText(SqlProcedureText.CallMechanism.Default, this._StoredProcedureName, this._ParameterSpec, this._ReturnType, string.Format(this._ParmaterizedSql, this._Clauses));
+                return new SqlProcedureText(SqlProcedureText.CommonUsagePatterns.Default, this._StoredProcedureName, this._ParameterSpec, this._ReturnType, string.Format(this._ParmaterizedSql, this._Clauses));
             }
         }
 

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Runtime.Serialization.Formatters;
-using Zenvodor.Data;
 
 namespace GarmeTor.Data
 {

@@ -17,7 +17,7 @@ namespace GarmeTor.Diagnostics
             Newline
         }
 
-        public static async Task<int> RunAsync(string exe, string workingDir, CancellationToken cancel, ProcessCancellationMechanism cancelMechanism, string[] args)
+        public static async Task<int> RunAsync(string exe, string workingDir, CancellationToken cancel, ProcessCancellationMechanism cancelMechanism, params string[] args)
         {
             string exeName = System.IO.Path.GetFileName(exe);
             var startInfo = new System.Diagnostics.ProcessStartInfo(exe, GenerateCommandLine(args))

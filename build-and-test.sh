@@ -1,0 +1,24 @@
+#!/bin/bash
+# Builds the library, its stand-ins and its tests, then runs every test under Mono.
+# Prints "N passed, N failed" as its last line and exits non-zero on any failure.
+set -e
+cd "$(dirname "$0")"
+
+dotnet build tests/GarmeTor.Tests/GarmeTor.Tests.csproj -c Release -nologo -v q
+
+export MONO_IOMAP=all
+
+runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
+set +e
+mono "$runner" tests/GarmeTor.Tests/bin/Release/net48/GarmeTor.Tests.dll -noshadow -parallel none | tee /tmp/garmetor-tests.log
+status=${PIPESTATUS[0]}
+set -e
+
+summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" /tmp/garmetor-tests.log | tail -1)
+total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
+errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
+failed=$(echo "$summary" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
+skipped=$(echo "$summary" | sed -E 's/.*Skipped: ([0-9]+).*/\1/')
+if [ -z "$summary" ]; then total=0; errors=1; failed=0; skipped=0; fi
+echo "$((total - failed - skipped)) passed, $((failed + errors)) failed"
+if [ "$status" -ne 0 ] || [ "$((failed + errors))" -ne 0 ]; then exit 1; fi
