@@ -235,12 +235,12 @@ namespace GarmeTor.Data
 			List<ParameterInfo> paramsInPassedOrder;
 			if( paremetersLength > 0 )
 			{
-				// Create a list the size we need with the same number of entries, but all set to null.
+				// Create a list with one entry per parameter in the spec, all set to null.
 				//
 				paramsInPassedOrder = new List<ParameterInfo>( paremetersLength );
 				// Null entries stand for "not supplied". Each given parameter is placed at its
 				// position in the spec, not in the order it was passed.
-				paramsInPassedOrder.AddRange( new ParameterInfo[ paremetersLength ] ); 
+				paramsInPassedOrder.AddRange( new ParameterInfo[ paramsNamesInSpec.Count ] ); 
 
 				foreach( var par in parameters )
 				{
