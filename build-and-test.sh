@@ -6,7 +6,12 @@ cd "$(dirname "$0")"
 
 dotnet build tests/GarmeTor.Tests/GarmeTor.Tests.csproj -c Release -nologo -v q
 
+# The runs' environment: backslash paths, a copy of the settings as Mono's registry, a local event log.
 export MONO_IOMAP=all
+work=$(mktemp -d)
+cp -r settings "$work/registry"
+export MONO_REGISTRY_PATH="$work/registry"
+export MONO_EVENTLOG_TYPE="local:$work/eventlog"
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
