@@ -479,9 +479,9 @@ namespace GarmeTor {
             {
                 var unicodeData = Encoding.Unicode.GetBytes(value + '\0');
                 data.AddRange(BitConverter.GetBytes(detailID));
-                // The size field is twice the UTF-16 byte count, so "12" plus NUL is 6 bytes,
-                // recorded as 12. Only the 6 bytes follow, so the server must expect this.
-                data.AddRange(BitConverter.GetBytes((UInt16)(unicodeData.Length * 2))); // size
+                // The size field is the UTF-16 byte count, so "12" plus NUL is recorded as 6, the
+                // bytes that follow, as for the int and date records.
+                data.AddRange(BitConverter.GetBytes((UInt16)unicodeData.Length)); // size
                 data.AddRange(BitConverter.GetBytes((UInt16)8)); // Type (UNICODESTR)
                 data.AddRange(unicodeData);
             }

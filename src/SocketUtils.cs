@@ -19,6 +19,8 @@ namespace GarmeTor
 			IntPtr ptr = Marshal.AllocHGlobal(size);
 			try
 			{
+				// Zeroed first, so bytes the marshaller leaves alone (after a NUL in a char array) go out as zeros.
+				Marshal.Copy(new byte[size], 0, ptr, size);
 				Marshal.StructureToPtr(structure, ptr, false);
 				Marshal.Copy(ptr, toArray, startIndex, size);
 			}
