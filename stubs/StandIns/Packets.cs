@@ -129,7 +129,7 @@ namespace GarmeTor.StandIns
         {
             lock (Lines)
                 Lines.Add(line);
-            Console.WriteLine(line);
+            if (Program.Echo) Console.WriteLine(line);
         }
 
         public void Dispose()

@@ -6,8 +6,12 @@ namespace GarmeTor.StandIns
 {
     public static class Program
     {
+        /// <summary>Set when a stand-in runs as this program, so it prints what it takes.</summary>
+        public static bool Echo;
+
         public static int Main(string[] args)
         {
+            Echo = true;
             string name = args.Length > 0 ? args[0] : "";
             IDisposable server;
             switch (name)
@@ -24,13 +28,25 @@ namespace GarmeTor.StandIns
                     server = nx;
                     Console.WriteLine("NxServer stand-in on 127.0.0.1:{0}", NxServer.Port);
                     break;
+                case "sqlserver":
+                    var sql = new SqlServer.SqlServer(int.Parse(Option(args, "--port", "14330")), Option(args, "--data", "sqldata"), Option(args, "--sa-password", "sa-password"));
+                    sql.Start();
+                    server = sql;
+                    Console.WriteLine("SQL Server stand-in on 127.0.0.1:{0}, databases in {1}", sql.Port, Option(args, "--data", "sqldata"));
+                    break;
                 default:
-                    Console.Error.WriteLine("usage: mono standins.exe licenseserver|nxserver");
+                    Console.Error.WriteLine("usage: mono standins.exe licenseserver | nxserver | sqlserver [--port P] [--data DIR] [--sa-password X]");
                     return 2;
             }
             using (server)
                 Thread.Sleep(Timeout.Infinite);
             return 0;
+        }
+
+        static string Option(string[] args, string name, string defaultValue)
+        {
+            int at = Array.IndexOf(args, name);
+            return at >= 0 && at + 1 < args.Length ? args[at + 1] : defaultValue;
         }
     }
 }
