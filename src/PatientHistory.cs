@@ -389,12 +389,14 @@ namespace GarmeTor
             try {
                 // Check if the existing folder exists
                 try {
-                    // A missing folder counts as success, because nothing needs moving. A missing
-                    // directory usually raises DirectoryNotFoundException, which lands in the
-                    // general catch and returns false.
+                    // A missing folder counts as success, because nothing needs moving, whether
+                    // it is reported as a missing file or as a missing directory.
                     File.GetAttributes(existingFolderPath);
                 }
                 catch (System.IO.FileNotFoundException) {
+                    return true;
+                }
+                catch (System.IO.DirectoryNotFoundException) {
                     return true;
                 }
                 catch (Exception) {

@@ -106,6 +106,7 @@ namespace GarmeTor.StandIns.SqlServer
         public BulkTarget PendingBulk;
         readonly Dictionary<string, string> openKeys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         long rowCount;
+        object identity;
         int tableVariables;
 
         public SqlEngine(string file, string database, Action<string> log)
@@ -280,9 +281,11 @@ namespace GarmeTor.StandIns.SqlServer
         void Insert(List<Token> t, Dictionary<string, Variable> scope, List<ResultItem> results)
         {
             int output = FindTopLevel(t, 0, "OUTPUT");
+            int tableIndex = t[1].Is("INTO") ? 2 : 1;
             if (output == t.Count)
             {
                 Count(NonQuery(t, 0, t.Count, scope), results, "INSERT");
+                KeepIdentity(t[tableIndex], scope);
                 return;
             }
             // INSERT ... OUTPUT INSERTED.a, INSERTED.b [INTO @t (x, y)] VALUES/SELECT ...
@@ -290,10 +293,10 @@ namespace GarmeTor.StandIns.SqlServer
             int source = Math.Min(FindTopLevel(t, output, "VALUES"), Math.Min(FindTopLevel(t, output, "SELECT"), FindTopLevel(t, output, "DEFAULT")));
             int columnsEnd = into < source ? into : source;
             var outputColumns = SplitTopLevel(t, output + 1, columnsEnd).Select(c => c.Last().Text).ToList();
-            int tableIndex = t[1].Is("INTO") ? 2 : 1;
             string table = TableName(t[tableIndex], scope);
             var insert = t.Take(output).Concat(t.Skip(source)).ToList();
             long count = NonQuery(insert, 0, insert.Count, scope);
+            KeepIdentity(t[tableIndex], scope);
             var inserted = Query(new[] { W("SELECT") }.Concat(Join(outputColumns.Select(c => new Token { Kind = TokenKind.Quoted, Text = c })))
                 .Concat(new[] { W("FROM"), new Token { Kind = TokenKind.Quoted, Text = table }, W("WHERE"), W("rowid"), new Token { Kind = TokenKind.Symbol, Text = "=" }, W("last_insert_rowid"), new Token { Kind = TokenKind.Open, Text = "(" }, new Token { Kind = TokenKind.Close, Text = ")" } }).ToList(), scope);
             if (into < source)
@@ -317,6 +320,19 @@ namespace GarmeTor.StandIns.SqlServer
             else
                 results.Add(inserted);
             Count(count, results, "INSERT");
+        }
+
+        /// <summary>
+        /// SCOPE_IDENTITY() and @@IDENTITY give the row id of the last insert into a table, not into a
+        /// table variable.
+        /// </summary>
+        void KeepIdentity(Token table, Dictionary<string, Variable> scope)
+        {
+            Variable variable;
+            if (table.Kind == TokenKind.Variable && scope.TryGetValue(table.Text, out variable) && variable.TableName != null)
+                return;
+            using (var command = new SqliteCommand("SELECT last_insert_rowid()", db))
+                identity = command.ExecuteScalar();
         }
 
         static IEnumerable<Token> Join(IEnumerable<Token> items)
@@ -751,7 +767,7 @@ namespace GarmeTor.StandIns.SqlServer
                         switch (token.Upper)
                         {
                             case "@@TRANCOUNT": piece = TranCount.ToString(); break;
-                            case "@@IDENTITY": piece = "last_insert_rowid()"; break;
+                            case "@@IDENTITY": piece = identity == null ? "NULL" : identity.ToString(); break;
                             case "@@ROWCOUNT": piece = rowCount.ToString(); break;
                             case "@@ERROR": piece = "0"; break;
                             case "@@SPID": piece = "51"; break;
@@ -793,7 +809,7 @@ namespace GarmeTor.StandIns.SqlServer
                                 if (next == "(") i += 2;
                                 break;
                             case "SCOPE_IDENTITY":
-                                piece = "last_insert_rowid()";
+                                piece = identity == null ? "NULL" : identity.ToString();
                                 i += 2;
                                 break;
                             case "ISNULL": piece = "IFNULL"; break;
