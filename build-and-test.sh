@@ -12,6 +12,8 @@ work=$(mktemp -d)
 cp -r settings "$work/registry"
 export MONO_REGISTRY_PATH="$work/registry"
 export MONO_EVENTLOG_TYPE="local:$work/eventlog"
+# The error-report address is reached through the error-site stand-in, which the tests start on 18080.
+export http_proxy=http://127.0.0.1:18080 no_proxy=127.0.0.1,localhost
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e

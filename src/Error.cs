@@ -22,7 +22,7 @@ namespace GarmeTor
 
         public string ToQueryString()
         {
-            return String.Format("{0}={1}", Uri.EscapeUriString(name), Uri.EscapeUriString(value));
+            return String.Format("{0}={1}", Uri.EscapeDataString(name), Uri.EscapeDataString(value));
         }
 
         public override string ToString()

@@ -34,8 +34,21 @@ namespace GarmeTor.StandIns
                     server = sql;
                     Console.WriteLine("SQL Server stand-in on 127.0.0.1:{0}, databases in {1}", sql.Port, Option(args, "--data", "sqldata"));
                     break;
+                case "errorsite":
+                    var site = new ErrorSite(int.Parse(Option(args, "--port", ErrorSite.DefaultPort.ToString())));
+                    site.Start();
+                    server = site;
+                    Console.WriteLine("error-report site stand-in on 127.0.0.1:{0}; reach it with http_proxy=http://127.0.0.1:{0}", site.Port);
+                    break;
+                case "telemetry":
+                    var telemetry = new Telemetry(int.Parse(Option(args, "--port", Telemetry.DefaultPort.ToString())));
+                    telemetry.Start();
+                    server = telemetry;
+                    Console.WriteLine("telemetry ingestion stand-in on http://127.0.0.1:{0}/v2/track", telemetry.Port);
+                    break;
                 default:
-                    Console.Error.WriteLine("usage: mono standins.exe licenseserver | nxserver | sqlserver [--port P] [--data DIR] [--sa-password X]");
+                    Console.Error.WriteLine("usage: mono standins.exe licenseserver | nxserver | errorsite [--port P] | telemetry [--port P]" +
+                        " | sqlserver [--port P] [--data DIR] [--sa-password X]");
                     return 2;
             }
             using (server)

@@ -37,6 +37,7 @@ namespace GarmeTor.Tests
         public void EveryQueryAnswersAsItsCodeSaysForARefusal()
         {
             var server = PacketServers.License;
+            ConnectedSocketPool.Cleanup();
             int before = server.Lines.Count;
             using (var client = new LicenseClient(""))
             {
