@@ -79,24 +79,24 @@ namespace GarmeTor
 		public static void UninstallSelfSignedCertificate()
 		{
 			X509Certificate2 certificate = GetInstalledSelfSignedCertificate();
+			// Since we have an installed certificate, we must remove the certificate (from your computer's certificate manager) in the
+			// 'My' certificate store that refers to the old certificate..
+			X509Certificate2 previousCertificate = GetCertificateByThumbprint(GetSelfSignedCertificateThumbprint(),
+				StoreName.My, StoreLocation.LocalMachine);
 			if (certificate != null)
 			{
 				X509Store store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-				store.Open(OpenFlags.MaxAllowed);
+				store.Open(OpenFlags.ReadWrite);
 				store.Remove(certificate);
 				store.Close();
 
 				SetSelfSignedCertificateThumbprint(String.Empty);
 			}
 
-			// Since we have an installed certificate, we must remove the certificate (from your computer's certificate manager) in the
-			// 'My' certificate store that refers to the old certificate..
-			X509Certificate2 previousCertificate = GetCertificateByThumbprint(GetSelfSignedCertificateThumbprint(),
-				StoreName.My, StoreLocation.LocalMachine);
 			if (previousCertificate != null)
 			{
 				X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-				store.Open(OpenFlags.MaxAllowed);
+				store.Open(OpenFlags.ReadWrite);
 				store.Remove(previousCertificate);
 				store.Close();
 			}
@@ -126,7 +126,7 @@ namespace GarmeTor
 					throw new ArgumentNullException("certificate");
 
 				X509Store store = new X509Store(storeName, storeLocation);
-				store.Open(OpenFlags.MaxAllowed);
+				store.Open(OpenFlags.ReadWrite);
 				store.Add(certificate);
 				store.Close();
 

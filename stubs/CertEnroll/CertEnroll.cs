@@ -3,9 +3,11 @@
 // are made for real with Mono.Security; InstallResponse puts the certificate with its key into
 // LocalMachine\My, and CreatePFX gives the PKCS#12 in base64.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using MonoX509 = Mono.Security.X509;
 
 namespace CERTENROLLLib
@@ -161,11 +163,20 @@ namespace CERTENROLLLib
 				throw new CryptographicException("The response does not match the request.");
 			var certificate = new X509Certificate2(Convert.FromBase64String(CreatePFX("", PFXExportOptions.PFXExportEEOnly)), "",
 				X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
-			certificate.FriendlyName = CertificateFriendlyName ?? "";
 			var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
 			store.Open(OpenFlags.ReadWrite);
 			store.Add(certificate);
 			store.Close();
+
+			// Mono's store keeps the certificate without its key; the key goes into the machine key
+			// store under the container Mono looks up for a stored certificate: its hash in hex.
+			string container = BitConverter.ToString(new MonoX509.X509Certificate(request.RawData).Hash).Replace("-", "");
+			var parameters = new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore };
+			using (var key = new RSACryptoServiceProvider(parameters))
+			{
+				key.PersistKeyInCsp = true;
+				key.ImportParameters(request.PrivateKey.Key.ExportParameters(true));
+			}
 		}
 
 		/// <summary>
@@ -176,7 +187,11 @@ namespace CERTENROLLLib
 		{
 			var pfx = new MonoX509.PKCS12();
 			pfx.Password = password;
-			pfx.AddCertificate(new MonoX509.X509Certificate(request.RawData));
+			// The friendly name travels as the certificate bag's friendlyName attribute (BMPString).
+			var attributes = new Hashtable();
+			if (!string.IsNullOrEmpty(CertificateFriendlyName))
+				attributes["1.2.840.113549.1.9.20"] = new ArrayList { Encoding.BigEndianUnicode.GetBytes(CertificateFriendlyName) };
+			pfx.AddCertificate(new MonoX509.X509Certificate(request.RawData), attributes);
 			pfx.AddPkcs8ShroudedKeyBag(request.PrivateKey.Key);
 			return Convert.ToBase64String(pfx.GetBytes());
 		}
