@@ -1,10 +1,11 @@
 #!/bin/bash
-# Builds the library, its stand-ins and its tests, then runs every test under Mono.
+# Builds the library, its stand-ins, its tests and the example, then runs every test under Mono.
 # Prints "N passed, N failed" as its last line and exits non-zero on any failure.
 set -e
 cd "$(dirname "$0")"
 
 dotnet build tests/GarmeTor.Tests/GarmeTor.Tests.csproj -c Release -nologo -v q
+dotnet build example/Example.csproj -c Release -nologo -v q
 
 # The runs' environment: backslash paths, a copy of the settings as Mono's registry, a local event log.
 export MONO_IOMAP=all

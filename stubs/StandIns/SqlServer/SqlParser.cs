@@ -244,7 +244,7 @@ namespace GarmeTor.StandIns.SqlServer
                         string word = token.Upper;
                         Token previous = collected.Count > 0 ? collected[collected.Count - 1] : null;
                         bool continues =
-                            (word == "END" && caseDepth > 0) ||
+                            ((word == "END" || word == "ELSE") && caseDepth > 0) ||
                             (word == "SELECT" && (kind == "INSERT" && !seenValues || previous != null && (previous.Is("UNION") || previous.Is("ALL") || previous.Is("EXCEPT") || previous.Is("INTERSECT")))) ||
                             (word == "SET" && kind == "UPDATE" && !seenSet);
                         if (!continues) break;
