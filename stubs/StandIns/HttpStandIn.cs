@@ -1,12 +1,9 @@
-// A small HTTP/1.1 listener on 127.0.0.1 that the error-report and telemetry stand-ins build on: it
-// reads each request (line, headers, Content-Length body) and writes the answer its stand-in gives.
+// The HTTP/1.1 part that the error-report and telemetry stand-ins build on: it reads each request
+// (line, headers, Content-Length body) and writes the answer its stand-in gives.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace GarmeTor.StandIns
 {
@@ -17,56 +14,22 @@ namespace GarmeTor.StandIns
         public byte[] Body;
     }
 
-    public abstract class HttpStandIn : IDisposable
+    public abstract class HttpStandIn : TcpStandIn
     {
-        readonly TcpListener listener;
-        public readonly List<string> Lines = new List<string>();
+        protected HttpStandIn(int port) : base(port) { }
 
-        protected HttpStandIn(int port)
+        protected override void Serve(int port, Stream stream)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
-        }
-
-        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
-
-        public void Start()
-        {
-            listener.Start();
-            new Thread(() =>
+            HttpRequestData request;
+            while ((request = Read(stream)) != null)
             {
-                while (true)
-                {
-                    TcpClient client;
-                    try { client = listener.AcceptTcpClient(); }
-                    catch (Exception) { return; }
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        void Serve(TcpClient client)
-        {
-            using (client)
-            using (var stream = client.GetStream())
-            {
-                try
-                {
-                    HttpRequestData request;
-                    while ((request = Read(stream)) != null)
-                    {
-                        string contentType;
-                        int status;
-                        byte[] body = Encoding.UTF8.GetBytes(Answer(request, out status, out contentType));
-                        byte[] head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\n\r\n",
-                            status, status == 200 ? "OK" : "Error", contentType, body.Length));
-                        stream.Write(head, 0, head.Length);
-                        stream.Write(body, 0, body.Length);
-                    }
-                }
-                catch (Exception e)
-                {
-                    Print("connection error: " + e.Message);
-                }
+                string contentType;
+                int status;
+                byte[] body = Encoding.UTF8.GetBytes(Answer(request, out status, out contentType));
+                byte[] head = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0} {1}\r\nContent-Type: {2}\r\nContent-Length: {3}\r\n\r\n",
+                    status, status == 200 ? "OK" : "Error", contentType, body.Length));
+                stream.Write(head, 0, head.Length);
+                stream.Write(body, 0, body.Length);
             }
         }
 
@@ -113,16 +76,5 @@ namespace GarmeTor.StandIns
         /// The answer's body for a request; status and content type are set by the stand-in.
         /// </summary>
         protected abstract string Answer(HttpRequestData request, out int status, out string contentType);
-
-        protected void Print(string line)
-        {
-            lock (Lines) Lines.Add(line);
-            if (Program.Echo) Console.WriteLine(line);
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
-        }
     }
 }

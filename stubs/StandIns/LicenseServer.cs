@@ -10,7 +10,7 @@ using PacketType = GarmeTor.NxSocket.PacketType;
 
 namespace GarmeTor.StandIns
 {
-    public class LicenseServer : PacketStandIn
+    public class LicenseServer : TcpStandIn
     {
         public const int LicensePort = 11987;
         public const int ActivationPort = 11988;

@@ -8,7 +8,7 @@ using PacketType = GarmeTor.NxSocket.PacketType;
 
 namespace GarmeTor.StandIns
 {
-    public class NxServer : PacketStandIn
+    public class NxServer : TcpStandIn
     {
         public const int Port = 11983;
 

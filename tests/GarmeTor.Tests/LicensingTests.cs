@@ -21,7 +21,7 @@ namespace GarmeTor.Tests
         /// <summary>
         /// The lines printed since the given count, once the stand-in has printed at least that many more.
         /// </summary>
-        public static string[] LinesAfter(PacketStandIn server, int count, int expected)
+        public static string[] LinesAfter(TcpStandIn server, int count, int expected)
         {
             for (int i = 0; i < 100 && server.Lines.Count < count + expected; i++)
                 Thread.Sleep(20);

@@ -7,116 +7,75 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 
 namespace GarmeTor.StandIns.SqlServer
 {
-    public class SqlServer : IDisposable
+    public class SqlServer : TcpStandIn
     {
         const byte SqlBatch = 0x01, Rpc = 0x03, TabularResult = 0x04, Attention = 0x06, BulkLoad = 0x07, TransactionManager = 0x0E, Login7 = 0x10, PreLogin = 0x12;
         const byte ColMetadata = 0x81, Row = 0xD1, Done = 0xFD, DoneProc = 0xFE, DoneInProc = 0xFF, Error = 0xAA, EnvChange = 0xE3, LoginAck = 0xAD, ReturnStatus = 0x79, ReturnValue = 0xAC;
         const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
         const int PacketSize = 4096;
 
-        readonly TcpListener listener;
         readonly string dataFolder, saPassword;
-        public readonly List<string> Lines = new List<string>();
 
         public SqlServer(int port, string dataFolder, string saPassword)
+            : base(port)
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
             this.dataFolder = dataFolder;
             this.saPassword = saPassword;
             Directory.CreateDirectory(dataFolder);
         }
 
-        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
-
-        public void Start()
-        {
-            listener.Start();
-            new Thread(() =>
-            {
-                while (true)
-                {
-                    TcpClient client;
-                    try { client = listener.AcceptTcpClient(); }
-                    catch (Exception) { return; }
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        public void Dispose()
-        {
-            listener.Stop();
-        }
-
-        void Print(string line)
-        {
-            lock (Lines) Lines.Add(line);
-            if (Program.Echo) Console.WriteLine(line);
-        }
-
-        void Serve(TcpClient client)
+        protected override void Serve(int port, Stream stream)
         {
             SqlEngine engine = null;
-            using (client)
-            using (var stream = client.GetStream())
+            try
             {
-                try
+                byte type;
+                byte[] message;
+                while ((message = ReadMessage(stream, out type)) != null)
                 {
-                    byte type;
-                    byte[] message;
-                    while ((message = ReadMessage(stream, out type)) != null)
+                    var tokens = new BinaryWriter(new MemoryStream());
+                    if (type == PreLogin)
                     {
-                        var tokens = new BinaryWriter(new MemoryStream());
-                        if (type == PreLogin)
-                        {
-                            // VERSION (6 bytes) and ENCRYPTION = not supported.
-                            Send(stream, new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 11, 0, 0, 0, 0, 0, 2 });
-                            continue;
-                        }
-                        if (type == Login7)
-                        {
-                            engine = Login(message, tokens);
-                            Send(stream, ((MemoryStream)tokens.BaseStream).ToArray());
-                            if (engine == null) return;
-                            continue;
-                        }
-                        if (engine == null) return;
-                        try
-                        {
-                            switch (type)
-                            {
-                                case SqlBatch: Batch(engine, message, tokens); break;
-                                case Rpc: Procedure(engine, message, tokens); break;
-                                case TransactionManager: Transaction(engine, message, tokens); break;
-                                case BulkLoad: Bulk(engine, message, tokens); break;
-                                case Attention: WriteDone(tokens, Done, DoneAttention, 0); break;
-                                default: throw new SqlError(4002, "The SQL Server stand-in does not take TDS packets of type " + type + ".");
-                            }
-                        }
-                        catch (SqlError e)
-                        {
-                            Print("  error " + e.Number + ": " + e.Message);
-                            WriteError(tokens, e);
-                            WriteDone(tokens, Done, DoneError, 0);
-                        }
-                        Send(stream, ((MemoryStream)tokens.BaseStream).ToArray());
+                        // VERSION (6 bytes) and ENCRYPTION = not supported.
+                        Send(stream, new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 11, 0, 0, 0, 0, 0, 2 });
+                        continue;
                     }
+                    if (type == Login7)
+                    {
+                        engine = Login(message, tokens);
+                        Send(stream, ((MemoryStream)tokens.BaseStream).ToArray());
+                        if (engine == null) return;
+                        continue;
+                    }
+                    if (engine == null) return;
+                    try
+                    {
+                        switch (type)
+                        {
+                            case SqlBatch: Batch(engine, message, tokens); break;
+                            case Rpc: Procedure(engine, message, tokens); break;
+                            case TransactionManager: Transaction(engine, message, tokens); break;
+                            case BulkLoad: Bulk(engine, message, tokens); break;
+                            case Attention: WriteDone(tokens, Done, DoneAttention, 0); break;
+                            default: throw new SqlError(4002, "The SQL Server stand-in does not take TDS packets of type " + type + ".");
+                        }
+                    }
+                    catch (SqlError e)
+                    {
+                        Print("  error " + e.Number + ": " + e.Message);
+                        WriteError(tokens, e);
+                        WriteDone(tokens, Done, DoneError, 0);
+                    }
+                    Send(stream, ((MemoryStream)tokens.BaseStream).ToArray());
                 }
-                catch (Exception e)
-                {
-                    Print("connection closed: " + e.Message);
-                }
-                finally
-                {
-                    if (engine != null) engine.Dispose();
-                }
+            }
+            finally
+            {
+                if (engine != null) engine.Dispose();
             }
         }
 
