@@ -3,7 +3,6 @@
 // translated only as far as SQLite needs. A statement it does not support is an error.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -100,7 +99,6 @@ namespace GarmeTor.StandIns.SqlServer
 
         readonly SqliteConnection db;
         readonly Action<string> log;
-        public readonly string Database;
         public int TranCount;
         public bool NoCount, XactAbort, FmtOnly;
         public BulkTarget PendingBulk;
@@ -109,9 +107,8 @@ namespace GarmeTor.StandIns.SqlServer
         object identity;
         int tableVariables;
 
-        public SqlEngine(string file, string database, Action<string> log)
+        public SqlEngine(string file, Action<string> log)
         {
-            Database = database;
             this.log = log;
             db = new SqliteConnection("Data Source=" + file + ";Version=3;");
             db.Open();
@@ -225,7 +222,7 @@ namespace GarmeTor.StandIns.SqlServer
                     if (t.Count >= 4 && t[1].Is("SYMMETRIC") && t[2].Is("KEY")) { OpenKey(t); return; }
                     break;
                 case "CLOSE":
-                    if (t.Count >= 4 && t[1].Is("SYMMETRIC") && t[2].Is("KEY")) { openKeys.Remove(Name(t[3])); return; }
+                    if (t.Count >= 4 && t[1].Is("SYMMETRIC") && t[2].Is("KEY")) { openKeys.Remove(t[3].Text); return; }
                     if (t.Count >= 4 && t[1].Is("ALL") && t[2].Is("SYMMETRIC")) { openKeys.Clear(); return; }
                     break;
                 case "PRINT":
@@ -237,7 +234,6 @@ namespace GarmeTor.StandIns.SqlServer
 
         static Token W(string word) { return new Token { Kind = TokenKind.Word, Text = word }; }
         static Token N(string number) { return new Token { Kind = TokenKind.Number, Text = number }; }
-        static string Name(Token token) { return token.Text; }
 
         void Count(long count, List<ResultItem> results, string statement = "SELECT")
         {
@@ -474,7 +470,7 @@ namespace GarmeTor.StandIns.SqlServer
         void OpenKey(List<Token> t)
         {
             // OPEN SYMMETRIC KEY name DECRYPTION BY PASSWORD = 'password'
-            string name = Name(t[3]);
+            string name = t[3].Text;
             var password = t.LastOrDefault(x => x.Kind == TokenKind.String);
             if (password == null) throw new SqlError(102, "Incorrect syntax near 'KEY'.");
             byte[] key;
@@ -833,12 +829,8 @@ namespace GarmeTor.StandIns.SqlServer
                             {
                                 int close = Close(t, i + 1);
                                 var arguments = SplitTopLevel(t, i + 2, close);
-                                var inner = new SqliteCommand(db);
-                                foreach (SqliteParameter p in command.Parameters) inner.Parameters.Add(p);
                                 int? unused;
-                                string value = TranslateTokens(arguments[1], 0, arguments[1].Count, scope, inner, out unused);
-                                command.Parameters.Clear();
-                                foreach (SqliteParameter p in inner.Parameters) command.Parameters.Add(p);
+                                string value = TranslateTokens(arguments[1], 0, arguments[1].Count, scope, command, out unused);
                                 piece = "CAST(" + value + " AS " + SqliteType(arguments[0][0].Text) + ")";
                                 i = close;
                                 break;

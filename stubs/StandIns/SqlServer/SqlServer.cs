@@ -156,7 +156,7 @@ namespace GarmeTor.StandIns.SqlServer
             }
             string file = Path.Combine(dataFolder, string.Concat(database.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)) + ".db");
             Print(string.Format("login: user '{0}' database '{1}' ({2})", user, database, file));
-            var engine = new SqlEngine(file, database, Print);
+            var engine = new SqlEngine(file, Print);
 
             WriteEnvChange(tokens, 1, Encoding.Unicode.GetBytes(database), Encoding.Unicode.GetBytes("master"), true);
             WriteEnvChange(tokens, 7, TdsType.DefaultCollation, new byte[0], false);

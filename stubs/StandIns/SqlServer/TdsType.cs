@@ -137,11 +137,6 @@ namespace GarmeTor.StandIns.SqlServer
             return Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadByte() * 2));
         }
 
-        public static string ReadUsVarChar(BinaryReader reader)
-        {
-            return Encoding.Unicode.GetString(reader.ReadBytes(reader.ReadUInt16() * 2));
-        }
-
         /// <summary>
         /// Reads a value of this type; null stands for SQL NULL.
         /// </summary>
