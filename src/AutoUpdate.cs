@@ -109,7 +109,7 @@ namespace GarmeTor
 		// Returns the path to the newest executable available next to the running one, matching the <name>_*.exe pattern
 		public static string FindLatest()
 		{
-			string curLocation = Assembly.GetExecutingAssembly().Location;
+			string curLocation = Assembly.GetEntryAssembly().Location;
 			return FindLatest(Path.GetDirectoryName(curLocation), Path.GetFileNameWithoutExtension(curLocation) + "_*.exe");
 		}
 
@@ -193,7 +193,7 @@ namespace GarmeTor
 		// if downloaded is false, this means we already had the latest version
 		public static string DownloadLatestSelfExeIfNewer(string remoteUrlToCheck, out bool downloaded)
 		{
-			return AutoUpdate.DownloadLatestExeIfNewer(remoteUrlToCheck, Assembly.GetExecutingAssembly().Location, out downloaded);
+			return AutoUpdate.DownloadLatestExeIfNewer(remoteUrlToCheck, Assembly.GetEntryAssembly().Location, out downloaded);
 		}
 
 		// if localExePathToTest doesn't match the current app, you can use this to self update other apps/dlls

@@ -98,9 +98,7 @@ namespace GarmeTor
                 ex_t.Properties.Add("Subkey", subkey);
                 ex_t.Properties.Add("loginToken", loginToken);
                 ex_t.Properties.Add("OperationID", operationID);
-                // The ExceptionTelemetry built above is not what gets sent; TrackException
-                // receives only the raw exception.
-                telemetry.TrackException(ex);
+                telemetry.TrackException(ex_t);
             }
         }
 
@@ -113,7 +111,7 @@ namespace GarmeTor
                 ex_t.Exception = ex;
                 ex_t.Properties.Add("Subkey", subkey);
                 ex_t.Properties.Add("loginToken", loginToken);
-                telemetry.TrackException(ex);
+                telemetry.TrackException(ex_t);
             }
         }
         /// <summary>

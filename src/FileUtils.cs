@@ -506,12 +506,12 @@ namespace GarmeTor
                     if (DeleteFile(DestinationFileNM, OverWrite))
                     { 
                         System.IO.File.Copy(SourceFilePath, DestinationFileNM);
+                        IsFileCopied = true;
                     }
                     else
                     {
                         IsFileCopied = false;
                     }
-                    IsFileCopied = true;
                 }
                 catch (Exception e)
                 {
@@ -533,12 +533,12 @@ namespace GarmeTor
                     if (DeleteFile(DestinationFile, OverWrite))
                     {
                         System.IO.File.Move(SourceFilePath, DestinationFile);
+                        retVal = true;
                     }
                     else
                     {
                         retVal = false;
                     }
-                    retVal = true;
                 }
                 catch (Exception e)
                 {
@@ -692,7 +692,8 @@ namespace GarmeTor
                 ADSFile.Write(ReadFully(sourcestream, 0), FilePath, Stream);
             }
             // force since this ads file was just created and it would otherwise fail related to requiring the 'ignorereadonly'
-            DeleteFile(FilePath + "." + Stream, true);
+            if (DeleteSrc)
+                DeleteFile(FilePath + "." + Stream, true);
             return true;
         }
 

@@ -47,22 +47,24 @@ namespace GarmeTor.Diagnostics
                 int pid = process.Id;
                 log.Debug(String.Format("Run({0}) Process started with pid {1}", exeName, pid));
 
+                // The registration is disposed once the process has exited, so a later cancel
+                // does not reach the finished process.
+                CancellationTokenRegistration registration = new CancellationTokenRegistration();
                 switch (cancelMechanism)
                 {
                     case ProcessCancellationMechanism.Kill:
-                        // Registration is not disposed, so a cancel after exit calls Kill on the
-                        // finished process.
-                        cancel.Register(() => process.Kill());
+                        registration = cancel.Register(() => process.Kill());
                         break;
 
                     case ProcessCancellationMechanism.Newline:
-                        cancel.Register(() => process.StandardInput.WriteLine());
+                        registration = cancel.Register(() => process.StandardInput.WriteLine());
                         break;
                 }
 
                 log.Debug(String.Format("Run({0}) Waiting for process {1} to exit", exeName, pid));
                 // WaitForExit blocks, so it runs on a pool thread to keep the caller free.
                 await Task.Run(() => process.WaitForExit());
+                registration.Dispose();
                 int code = process.ExitCode;
                 log.Debug(String.Format("Run({0}) Process {1} finished with exit code {2}", exeName, pid, code));
                 return code;

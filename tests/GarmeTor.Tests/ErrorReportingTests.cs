@@ -187,8 +187,10 @@ namespace GarmeTor.Tests
                 string[] lines = ingestion.Lines.ToArray();
     
                 Assert.Contains(lines, l => l.StartsWith("telemetry RequestData name='GetSchedule' properties: ") && l.Contains("Subkey=office2") && l.Contains("loginToken=token-1"));
-                Assert.Contains(lines, l => l.StartsWith("telemetry ExceptionData name='System.InvalidOperationException' message='Saving failed & stopped'"));
-                Assert.Contains(lines, l => l.StartsWith("telemetry ExceptionData name='System.ArgumentException' message='bad day'"));
+                Assert.Contains(lines, l => l.StartsWith("telemetry ExceptionData name='System.InvalidOperationException' message='Saving failed & stopped' properties: ")
+                    && l.Contains("Subkey=office2") && l.Contains("loginToken=token-1"));
+                Assert.Contains(lines, l => l.StartsWith("telemetry ExceptionData name='System.ArgumentException' message='bad day' properties: ")
+                    && l.Contains("Subkey=office2") && l.Contains("loginToken=token-1") && l.Contains("OperationID=op-7"));
                 Assert.Equal(3, lines.Length);
             }
         }

@@ -128,6 +128,14 @@ namespace GarmeTor.Tests
 
             using (var cts = new CancellationTokenSource(300))
                 Assert.Equal(4, await GarmeProcess.RunAsync("/bin/sh", dir, cts.Token, GarmeProcess.ProcessCancellationMechanism.Newline, "-c", "read line; exit 4"));
+
+            // A cancel after the process has ended reaches no callback.
+            foreach (var mechanism in new[] { GarmeProcess.ProcessCancellationMechanism.Kill, GarmeProcess.ProcessCancellationMechanism.Newline })
+                using (var cts = new CancellationTokenSource())
+                {
+                    Assert.Equal(2, await GarmeProcess.RunAsync("/bin/sh", dir, cts.Token, mechanism, "-c", "exit 2"));
+                    cts.Cancel();
+                }
         }
 
         [Fact]
@@ -177,6 +185,9 @@ namespace GarmeTor.Tests
                 Assert.True(FileUtils.CopyFile(source, copy, false));
                 Assert.Throws<IOException>(() => FileUtils.CopyFile(source, copy, false));
                 Assert.True(FileUtils.RenameFile(copy, Path.Combine(folder, "moved.txt"), true));
+                Assert.False(FileUtils.CopyFile(source, "", true));
+                Assert.False(FileUtils.RenameFile(source, "", true));
+                Assert.True(File.Exists(source));
                 Assert.True(FileUtils.FileExist(Path.Combine(folder, "moved.txt")));
                 Assert.True(FileUtils.DeleteFile(Path.Combine(folder, "moved.txt"), true));
                 Assert.False(FileUtils.FileExist(Path.Combine(folder, "moved.txt")));
@@ -226,6 +237,9 @@ namespace GarmeTor.Tests
                 Assert.True(FileUtils.SaveADS(doc, "thumb", true));
                 Assert.False(File.Exists(doc + ".thumb"));
                 Assert.Equal("small picture", new StreamReader(FileUtils.ReadADS(doc, "thumb")).ReadToEnd());
+                File.WriteAllText(doc + ".note", "kept");
+                Assert.True(FileUtils.SaveADS(doc, "note", false));
+                Assert.True(File.Exists(doc + ".note"));
                 Assert.Equal("main", new StreamReader(FileUtils.ReadFileIntoStream(doc)).ReadToEnd());
             }
         }
@@ -267,6 +281,31 @@ namespace GarmeTor.Tests
                 Assert.Equal("", AutoUpdate.DownloadLatestExeIfNewer(server.Url("/app.exe"), local, out downloaded));
                 Assert.False(downloaded);
                 Assert.Equal("", AutoUpdate.DownloadLatestExeIfNewer(server.Url("/none.exe"), local, out downloaded));
+            }
+        }
+
+        [Fact]
+        public void SelfIsTheRunningProgram()
+        {
+            using (var server = new TestHttpServer())
+            using (var dir = new TempFolder())
+            {
+                server.Files["/app.exe"] = Tuple.Create(Encoding.ASCII.GetBytes("new app"), new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc));
+                string library = typeof(AutoUpdate).Assembly.Location;
+                var options = new System.CodeDom.Compiler.CompilerParameters(new[] { library }, dir.File("app.exe")) { GenerateExecutable = true };
+                options.TempFiles = new System.CodeDom.Compiler.TempFileCollection(dir.Path);
+                var compiled = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options,
+                    "class App { static void Main(string[] args) { bool downloaded; System.Console.WriteLine(GarmeTor.AutoUpdate.DownloadLatestSelfExeIfNewer(args[0], out downloaded));"
+                    + " System.Console.WriteLine(GarmeTor.AutoUpdate.FindLatest()); } }");
+                Assert.Empty(compiled.Errors);
+
+                var start = new ProcessStartInfo("mono", "\"" + dir.File("app.exe") + "\" " + server.Url("/app.exe")) { UseShellExecute = false, RedirectStandardOutput = true };
+                start.EnvironmentVariables["MONO_PATH"] = Path.GetDirectoryName(library);
+                using (var app = System.Diagnostics.Process.Start(start))
+                {
+                    string[] lines = app.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    Assert.Equal(new[] { dir.File("app_20240506T070809.exe"), dir.File("app_20240506T070809.exe") }, lines);
+                }
             }
         }
 
