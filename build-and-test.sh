@@ -18,11 +18,13 @@ export http_proxy=http://127.0.0.1:18080 no_proxy=127.0.0.1,localhost
 
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 set +e
-mono "$runner" tests/GarmeTor.Tests/bin/Release/net48/GarmeTor.Tests.dll -noshadow -parallel none | tee /tmp/garmetor-tests.log
+# No application domain of the runner's own: making one has Mono check the runner's Authenticode
+# signature, which creates its certificate and key-pair store folders outside the temporary one.
+mono "$runner" tests/GarmeTor.Tests/bin/Release/net48/GarmeTor.Tests.dll -noshadow -parallel none -appdomains denied | tee "$work/tests.log"
 status=${PIPESTATUS[0]}
 set -e
 
-summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" /tmp/garmetor-tests.log | tail -1)
+summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$work/tests.log" | tail -1)
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
 failed=$(echo "$summary" | sed -E 's/.*Failed: ([0-9]+).*/\1/')

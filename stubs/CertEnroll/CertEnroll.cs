@@ -174,8 +174,10 @@ namespace CERTENROLLLib
 			var parameters = new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore };
 			using (var key = new RSACryptoServiceProvider(parameters))
 			{
-				key.PersistKeyInCsp = true;
+				// Imported first: Mono persists the key it holds when PersistKeyInCsp is set, and
+				// before an import that is a freshly made one.
 				key.ImportParameters(request.PrivateKey.Key.ExportParameters(true));
+				key.PersistKeyInCsp = true;
 			}
 		}
 

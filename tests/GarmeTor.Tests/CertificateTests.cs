@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Xunit;
 
 namespace GarmeTor.Tests
@@ -23,11 +25,13 @@ namespace GarmeTor.Tests
             var storeManager = typeof(Mono.Security.X509.X509StoreManager);
             storeManager.GetField("_localMachinePath", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Folder.File("certs"));
             storeManager.GetField("_machineStore", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            // Marked as existing, so that Mono takes the folder as it is instead of working out its own again.
+            Directory.CreateDirectory(Folder.File("keypairs"));
             foreach (var assembly in new[] { typeof(object).Assembly, storeManager.Assembly })
             {
                 var keys = assembly.GetType("Mono.Security.Cryptography.KeyPairPersistence");
                 keys.GetField("_machinePath", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Folder.File("keypairs"));
-                keys.GetField("_machinePathExists", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+                keys.GetField("_machinePathExists", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, true);
             }
             string testFolder = Path.GetDirectoryName(typeof(MachineCertificateStores).Assembly.Location);
             if (!Environment.GetEnvironmentVariable("PATH").StartsWith(testFolder + ":"))
@@ -66,9 +70,16 @@ namespace GarmeTor.Tests
             return DockInfo.GetLocalMachineRegistryValue("NxSoapServer", "CertThumbprint").ToString();
         }
 
+        static string[] MachineWideKeyPairs()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ".mono", "keypairs");
+            return Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+        }
+
         [Fact]
         public void InstallsTheSelfSignedCertificateAndItsKey()
         {
+            string[] machineWideKeyPairs = MachineWideKeyPairs();
             CertificateUtils.InstallSelfSignedCertificate();
             Assert.True(CertificateUtils.IsSelfSignedCertificateInstalled());
 
@@ -84,6 +95,12 @@ namespace GarmeTor.Tests
             X509Certificate2 mine = MachineCertificateStores.Find(StoreName.My, subject).Single();
             Assert.Equal(root.Thumbprint, mine.Thumbprint);
             Assert.True(mine.HasPrivateKey);
+            // The stored key is the certificate's own: what it signs, the certificate's public key verifies.
+            byte[] data = Encoding.ASCII.GetBytes("signed by the certificate's key");
+            byte[] signature = ((RSA)mine.PrivateKey).SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            Assert.True(((RSA)mine.PublicKey.Key).VerifyData(data, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            Assert.NotEmpty(Directory.GetFiles(stores.Folder.File("keypairs")));
+            Assert.Equal(machineWideKeyPairs, MachineWideKeyPairs());
 
             // X509Chain builds to this root, but Mono's Verify() looks for trust anchors only in the
             // store its TLS layer reads (filled by cert-sync), not where X509Store puts them.

@@ -120,13 +120,13 @@ namespace GarmeTor.Tests
         }
 
         /// <summary>
-        /// The host's part: in the test runner's application domain Mono's ConfigurationManager
-        /// starts without the test assembly's config (and System.Web swaps in its own), so it is
-        /// given a client configuration over the config file that domain names.
+        /// The host's part: the tests run in the test runner's application domain, whose
+        /// ConfigurationManager reads the runner's config (and System.Web swaps in its own), so it is
+        /// given a client configuration over the test assembly's config file.
         /// </summary>
         static void UseTheTestAssemblyConfig()
         {
-            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            Configuration config = ConfigurationManager.OpenExeConfiguration(typeof(ErrorReportingTests).Assembly.Location);
             Type clientSystem = typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem");
             object system = Activator.CreateInstance(clientSystem, true);
             clientSystem.GetField("cfg", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(system, config);
