@@ -99,6 +99,10 @@ namespace GarmeTor.Tests
                 Assert.Equal(3, connection.GetScalar<int>("SELECT COUNT(*) FROM SnapshotT WHERE RowHash IS NOT NULL AND RowCheck IS NOT NULL"));
                 Assert.Equal(3, connection.GetScalar<int>("SELECT COUNT(*) FROM SnapshotDetailT WHERE LEN(RowCheck) > 32"));
             }
+            // Without the schema's symmetric key there is nothing to open, and no audit is written.
+            using (var connection = sql.OpenNewDatabase(false))
+                Assert.Contains("Cannot find the symmetric key 'NX_KeyAudit'", Assert.ThrowsAny<Exception>(() =>
+                    AuditTransaction.AuditSinglePatientEvent(connection, "admin", "Main Office", null, 5, "Pat", (Audit.EventItems)3, 9, "old", "new", (Audit.EventPriorities)1, (Audit.EventTypes)2)).Message);
         }
 
         [Fact]

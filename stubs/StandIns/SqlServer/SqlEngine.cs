@@ -60,7 +60,7 @@ namespace GarmeTor.StandIns.SqlServer
 
     /// <summary>
     /// ENCRYPTBYKEY(key guid, value): the key's guid, a random IV and the value encrypted with AES under
-    /// the stand-in's key for that guid; NULL when no key is open or the value is NULL.
+    /// the created key with that guid once it is opened; NULL when no key is open or the value is NULL.
     /// </summary>
     [SqliteFunction(Name = "ENCRYPTBYKEY", Arguments = 2, FuncType = FunctionType.Scalar)]
     public class EncryptByKeyFunction : SqliteFunction
@@ -208,6 +208,7 @@ namespace GarmeTor.StandIns.SqlServer
                     NonQuery(new[] { W("DELETE"), W("FROM") }.Concat(t.Skip(2)).ToList(), 0, t.Count, scope);
                     return;
                 case "CREATE": case "DROP": case "ALTER":
+                    if (t.Count >= 4 && t[0].Is("CREATE") && t[1].Is("SYMMETRIC") && t[2].Is("KEY")) { CreateKey(t); return; }
                     Ddl(t, scope);
                     return;
                 case "DECLARE": Declare(t, scope); return;
@@ -467,18 +468,75 @@ namespace GarmeTor.StandIns.SqlServer
             throw new SqlError(2812, "Could not find stored procedure '" + procedure + "'.");
         }
 
-        void OpenKey(List<Token> t)
+        /// <summary>
+        /// The symmetric keys of this database: a random AES-256 key with its guid, kept under its password.
+        /// </summary>
+        const string KeyTable = "sys_symmetric_keys";
+
+        /// <summary>
+        /// PBKDF2 of the statement's password and the key's salt: 32 bytes that check the password, then
+        /// the 32 that the key is kept under.
+        /// </summary>
+        static byte[] FromPassword(List<Token> t, byte[] salt)
         {
-            // OPEN SYMMETRIC KEY name DECRYPTION BY PASSWORD = 'password'
-            string name = t[3].Text;
             var password = t.LastOrDefault(x => x.Kind == TokenKind.String);
             if (password == null) throw new SqlError(102, "Incorrect syntax near 'KEY'.");
-            byte[] key;
-            using (var sha = SHA256.Create())
-                key = sha.ComputeHash(Encoding.UTF8.GetBytes(name + "\n" + password.Text));
-            string guid = new Guid(key.Take(16).ToArray()).ToString().ToUpperInvariant();
+            using (var derive = new Rfc2898DeriveBytes(password.Text, salt, 1000))
+                return derive.GetBytes(64);
+        }
+
+        static byte[] Mask(byte[] key, byte[] fromPassword)
+        {
+            return key.Select((b, i) => (byte)(b ^ fromPassword[32 + i])).ToArray();
+        }
+
+        void CreateKey(List<Token> t)
+        {
+            // CREATE SYMMETRIC KEY name WITH ALGORITHM = AES_256 ENCRYPTION BY PASSWORD = 'password'
+            string name = t[3].Text;
+            byte[] salt = new byte[16], key = new byte[32];
+            using (var random = RandomNumberGenerator.Create())
+            {
+                random.GetBytes(salt);
+                random.GetBytes(key);
+            }
+            byte[] fromPassword = FromPassword(t, salt);
+            Run("CREATE TABLE IF NOT EXISTS " + KeyTable + " (Name TEXT PRIMARY KEY COLLATE NOCASE, KeyGuid TEXT, Salt BLOB, PasswordCheck BLOB, MaskedKey BLOB)");
+            using (var command = new SqliteCommand("INSERT INTO " + KeyTable + " VALUES (@name, @guid, @salt, @check, @key)", db))
+            {
+                command.Parameters.AddWithValue("@name", name);
+                command.Parameters.AddWithValue("@guid", Guid.NewGuid().ToString().ToUpperInvariant());
+                command.Parameters.AddWithValue("@salt", salt);
+                command.Parameters.AddWithValue("@check", fromPassword.Take(32).ToArray());
+                command.Parameters.AddWithValue("@key", Mask(key, fromPassword));
+                try { command.ExecuteNonQuery(); }
+                catch (SqliteException) { throw new SqlError(15282, "A key with name '" + name + "' or user defined unique identifier already exists or you do not have permissions to create it."); }
+            }
+        }
+
+        void OpenKey(List<Token> t)
+        {
+            // OPEN SYMMETRIC KEY name DECRYPTION BY PASSWORD = 'password': only a key created here, with its password.
+            string name = t[3].Text;
+            object[] stored = null;
+            using (var command = new SqliteCommand("SELECT KeyGuid, Salt, PasswordCheck, MaskedKey FROM " + KeyTable + " WHERE Name = @name", db))
+            {
+                command.Parameters.AddWithValue("@name", name);
+                try
+                {
+                    using (var reader = command.ExecuteReader())
+                        if (reader.Read()) { stored = new object[4]; reader.GetValues(stored); }
+                }
+                catch (SqliteException) { }
+            }
+            if (stored == null)
+                throw new SqlError(15151, "Cannot find the symmetric key '" + name + "', because it does not exist or you do not have permission.");
+            byte[] fromPassword = FromPassword(t, (byte[])stored[1]);
+            if (!fromPassword.Take(32).SequenceEqual((byte[])stored[2]))
+                throw new SqlError(15313, "The key is not encrypted using the specified decryptor.");
+            string guid = (string)stored[0];
             lock (EncryptByKeyFunction.Keys)
-                EncryptByKeyFunction.Keys[guid] = key;
+                EncryptByKeyFunction.Keys[guid] = Mask((byte[])stored[3], fromPassword);
             openKeys[name] = guid;
         }
 
