@@ -501,6 +501,8 @@ namespace GarmeTor.StandIns.SqlServer
                 random.GetBytes(key);
             }
             byte[] fromPassword = FromPassword(t, salt);
+            if (StoredKey(name) != null)
+                throw new SqlError(15282, "A key with name '" + name + "' or user defined unique identifier already exists or you do not have permissions to create it.");
             Run("CREATE TABLE IF NOT EXISTS " + KeyTable + " (Name TEXT PRIMARY KEY COLLATE NOCASE, KeyGuid TEXT, Salt BLOB, PasswordCheck BLOB, MaskedKey BLOB)");
             using (var command = new SqliteCommand("INSERT INTO " + KeyTable + " VALUES (@name, @guid, @salt, @check, @key)", db))
             {
@@ -509,8 +511,27 @@ namespace GarmeTor.StandIns.SqlServer
                 command.Parameters.AddWithValue("@salt", salt);
                 command.Parameters.AddWithValue("@check", fromPassword.Take(32).ToArray());
                 command.Parameters.AddWithValue("@key", Mask(key, fromPassword));
-                try { command.ExecuteNonQuery(); }
-                catch (SqliteException) { throw new SqlError(15282, "A key with name '" + name + "' or user defined unique identifier already exists or you do not have permissions to create it."); }
+                command.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>
+        /// The stored guid, salt, password check and masked key of the named key; null when there is none.
+        /// </summary>
+        object[] StoredKey(string name)
+        {
+            try { TableColumns(KeyTable); }
+            catch (SqlError) { return null; }
+            using (var command = new SqliteCommand("SELECT KeyGuid, Salt, PasswordCheck, MaskedKey FROM " + KeyTable + " WHERE Name = @name", db))
+            {
+                command.Parameters.AddWithValue("@name", name);
+                using (var reader = command.ExecuteReader())
+                {
+                    if (!reader.Read()) return null;
+                    var stored = new object[4];
+                    reader.GetValues(stored);
+                    return stored;
+                }
             }
         }
 
@@ -518,17 +539,7 @@ namespace GarmeTor.StandIns.SqlServer
         {
             // OPEN SYMMETRIC KEY name DECRYPTION BY PASSWORD = 'password': only a key created here, with its password.
             string name = t[3].Text;
-            object[] stored = null;
-            using (var command = new SqliteCommand("SELECT KeyGuid, Salt, PasswordCheck, MaskedKey FROM " + KeyTable + " WHERE Name = @name", db))
-            {
-                command.Parameters.AddWithValue("@name", name);
-                try
-                {
-                    using (var reader = command.ExecuteReader())
-                        if (reader.Read()) { stored = new object[4]; reader.GetValues(stored); }
-                }
-                catch (SqliteException) { }
-            }
+            object[] stored = StoredKey(name);
             if (stored == null)
                 throw new SqlError(15151, "Cannot find the symmetric key '" + name + "', because it does not exist or you do not have permission.");
             byte[] fromPassword = FromPassword(t, (byte[])stored[1]);
