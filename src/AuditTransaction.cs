@@ -42,6 +42,9 @@ namespace GarmeTor
                                                    Audit.EventTypes type)
         {
             AuditTransaction atrans = new AuditTransaction(userName, locationName);
+            // The caller's address, when given, replaces this machine's.
+            for (int i = 0; ipAddr != null && i < 4; i++)
+                atrans.sqlParams.Find(p => p.ParameterName == "@IPOctet" + (i + 1)).Value = ipAddr[i];
 
             atrans.AddEvent(patientPersonID, patientName, item, recordID, oldValue, newValue, priority, type);
 

@@ -175,7 +175,7 @@ namespace GarmeTor
                 // The multi-patient query is not limited to a person, so numbering for MultiPatDoc
                 // is shared by all patients.
                 string sqlCmd = "SELECT @ExistingFile = MAX(PathName) FROM MailSent WHERE (PathName LIKE @NewFile + '%' ESCAPE ':')";
-                ExistingFile = new SqlParameter("@ExistingFile", SqlDbType.NVarChar);
+                ExistingFile = new SqlParameter("@ExistingFile", SqlDbType.NVarChar, 512);
                 ExistingFile.Direction = ParameterDirection.Output;
                 Connection.ExecuteSql(subkey, sqlCmd, ExistingFile,
                     new SqlParameter("@NewFile", strBaseTemp + strDigits));
@@ -183,7 +183,7 @@ namespace GarmeTor
             else
             {
                 string sqlCmd = "SELECT @ExistingFile = MAX(PathName) FROM MailSent WHERE PersonID = @PatientID AND (PathName LIKE @NewFile + '%' ESCAPE ':')";
-                ExistingFile = new SqlParameter("@ExistingFile", SqlDbType.NVarChar);
+                ExistingFile = new SqlParameter("@ExistingFile", SqlDbType.NVarChar, 512);
                 ExistingFile.Direction = ParameterDirection.Output;
                 Connection.ExecuteSql(subkey, sqlCmd, ExistingFile,
                     new SqlParameter("@NewFile", strBaseTemp + strDigits),
@@ -465,8 +465,9 @@ namespace GarmeTor
                             string strResultPath = docPath.Substring(0, position + 10) + newFolderName + docPath.Substring(position + 10 + oldFolderName.Length);
 
                             // Run through a paranoid test just to make sure (as much as possible) that we're not changing
-                            // the underlying patient paths improperly.
-                            if (-1 != strResultPath.IndexOf(oldFolderName)) {
+                            // the underlying patient paths improperly. The new folder name may itself hold the old one
+                            // (ID 4 becoming 42), so only the path around it is searched.
+                            if (-1 != (docPath.Substring(0, position + 10) + docPath.Substring(position + 10 + oldFolderName.Length)).IndexOf(oldFolderName)) {
                                 // There's still an occurrence of the old folder name, so we'll just fail
                                 return false;
                             }

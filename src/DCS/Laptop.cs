@@ -28,8 +28,8 @@ namespace GarmeTor.DCS
     public class NxPatient : Patient
     {
         /// <summary>
-        /// These hide the base ID and ChartNumber, so code holding a Patient reference sees the
-        /// base values, which this constructor never sets.
+        /// These hide the base ID and ChartNumber; the constructor also sets the base ID, so code
+        /// holding a Patient reference sees the same ID as text.
         /// </summary>
         public int ID { get; set; }
         public int UserDefinedID { get; set; }
@@ -42,6 +42,7 @@ namespace GarmeTor.DCS
         public NxPatient(DataReader reader)
         {
             ID = reader.Get<int>("ID");
+            base.ID = ID.ToString();
             UserDefinedID = reader.Get<int>("UserDefinedID");
             First = reader.Get<string>("First");
             Middle = reader.Get<string>("Middle");

@@ -23,8 +23,8 @@ namespace GarmeTor.DCS
             var parameters =
                 new List<SqlParameter>()
                 {
-                    new SqlParameter("@first", sourcePatient.First),
-                    new SqlParameter("@last", sourcePatient.Last),
+                    new SqlParameter("@first", (object)sourcePatient.First ?? DBNull.Value),
+                    new SqlParameter("@last", (object)sourcePatient.Last ?? DBNull.Value),
                     GarmeTor.Data.SqlUtils.GetNullableSqlParameter("@birthDate", sourcePatient.BirthDate)
                 };
             if (!string.IsNullOrEmpty(sourcePatient.ChartNumber))
@@ -72,7 +72,7 @@ WHERE " + whereClause + @"
             if (sourcePatient.BirthDate != null)
             {
                 patIDs = GetPatIDsForWhereClause(conn, sourcePatient, "P.BirthDate = @birthDate AND P.First = @first AND P.Last = @Last");
-                if (patIDs.Count >= 1)
+                if (patIDs.Count == 1)
                 {
                     return patIDs[0];
                 }
@@ -126,7 +126,7 @@ INNER JOIN PatientsT Pat ON P.ID = Pat.PersonID
 WHERE P.ID = @personID
 "
 , new SqlParameter("@first", pat.First)
-, new SqlParameter("@middle", pat.Middle)
+, new SqlParameter("@middle", pat.Middle ?? "")
 , new SqlParameter("@last", pat.Last)
 , GarmeTor.Data.SqlUtils.GetNullableSqlParameter("@birthDate", pat.BirthDate)
 )) {

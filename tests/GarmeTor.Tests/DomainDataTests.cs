@@ -42,7 +42,7 @@ namespace GarmeTor.Tests
                 Assert.Equal(new[] { 1, 2 }, new[] { ann.UserDefinedID, bob.UserDefinedID });
                 Assert.Equal(new DateTime(1980, 5, 6), ann.BirthDate);
                 Assert.Null(bob.BirthDate);
-                Assert.Equal("Bob  Lee; ID: , ChartNum: , DOB: ", bob.ToString());
+                Assert.Equal("Bob  Lee; ID: 2, ChartNum: , DOB: ", bob.ToString());
                 Assert.Equal("Ann B Lee; ID: X1, ChartNum: C9, DOB: " + new DateTime(1980, 5, 6).ToShortDateString(),
                     new Patient { First = "Ann", Middle = "B", Last = "Lee", ID = "X1", ChartNumber = "C9", BirthDate = new DateTime(1980, 5, 6) }.ToString());
 
@@ -51,8 +51,13 @@ namespace GarmeTor.Tests
                 Assert.Equal(2, matcher.Match(connection, new Patient { ChartNumber = "CH-2", First = "Someone", Last = "Else" }).ID);
                 Assert.Equal(1, matcher.Match(connection, new Patient { First = "Ann", Last = "Lee", BirthDate = new DateTime(1980, 5, 6) }).ID);
                 Assert.Equal(1, matcher.Match(connection, new Patient { First = "Anne", Last = "Lee", BirthDate = new DateTime(1980, 5, 6) }).ID);
+                Assert.Equal(1, matcher.Match(connection, new Patient { Last = "Lee", BirthDate = new DateTime(1980, 5, 6) }).ID);
                 Assert.Equal(2, matcher.Match(connection, new Patient { First = "Bob", Last = "Lee" }).ID);
                 Assert.Null(matcher.Match(connection, new Patient { First = "Cy", Last = "Lee" }));
+
+                // A second Ann Lee born the same day, created without a middle name, leaves no unambiguous match.
+                Assert.Equal("", PatientMatcher.CreateGarmetorPatient(connection, new Patient { First = "Ann", Last = "Lee", BirthDate = new DateTime(1980, 5, 6) }).Middle);
+                Assert.Null(matcher.Match(connection, new Patient { First = "Ann", Last = "Lee", BirthDate = new DateTime(1980, 5, 6) }));
 
                 connection.ExecuteSql("INSERT INTO CustomFieldDataT (PersonID, FieldID, TextParam) VALUES (1, 7, 'CH-2')");
                 Assert.Equal("Found more than one patient matching chart number: CH-2",

@@ -206,6 +206,9 @@ namespace GarmeTor.StandIns.SqlServer
                 byte status = reader.ReadByte();
                 TdsType type = TdsType.Read(reader, false);
                 object value = type.ReadValue(reader);
+                // A declared parameter sent as "default" (a null Value on the client) has no default to take.
+                if ((status & 2) != 0 && parameters.Count >= 2)
+                    throw new SqlError(8178, "The parameterized query '(" + SqlValues.ToText(parameters[1].Value.Value) + ")' expects the parameter '" + name + "', which was not supplied.");
                 parameters.Add(new KeyValuePair<string, Variable>(name, new Variable { Kind = SqlValues.Kind(type.ToString()), Type = type, Value = value, IsOutput = (status & 1) != 0 }));
             }
             if (parameters.Count == 0)
