@@ -105,7 +105,7 @@ namespace GarmeTor
 
         public byte[] EncryptString(string str)
         {
-            return Encrypt(Encoding.ASCII.GetBytes(str));
+            return Encrypt(Encoding.UTF8.GetBytes(str));
         }
 
 
@@ -121,7 +121,7 @@ namespace GarmeTor
 
         public string DecryptString(byte[] cipherBytes)
         {
-            return Encoding.ASCII.GetString(Decrypt(cipherBytes));
+            return Encoding.UTF8.GetString(Decrypt(cipherBytes));
         }
 
 

@@ -24,7 +24,13 @@ namespace GarmeTor {
         /// <exception cref="System.Net.Sockets.SocketException">There was an error in connecting to the server</exception>
         public NxServerClient(String subkey) {
             this.subkey = subkey;
-            Connect();
+            try {
+                Connect();
+            } catch (Exception) {
+                // A failed connect or first send releases the socket before the error reaches the caller.
+                DisposeIgnoreExceptions();
+                throw;
+            }
         }
 
         /// <summary>

@@ -20,6 +20,7 @@ namespace GarmeTor.Tests
                 Assert.NotEqual(Encoding.ASCII.GetBytes("sa password"), cipher);
                 Assert.Equal(16, cipher.Length);
                 Assert.Equal("sa password", aes.DecryptString(cipher));
+                Assert.Equal("Zoë Müller", aes.DecryptString(aes.EncryptString("Zoë Müller")));
             }
             byte[] bytes = Enumerable.Range(0, 40).Select(i => (byte)i).ToArray();
             Assert.Equal(bytes, NxAESProvider.StandardAES256Provider().Decrypt(NxAESProvider.StandardAES256Provider().Encrypt(bytes)));
