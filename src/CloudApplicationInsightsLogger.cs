@@ -89,9 +89,8 @@ namespace GarmeTor
         {
             if (_CloudEnviromentRequest)
             {
-                // Dictionary.Add throws on a duplicate key, so logging two exceptions under the
-                // same operation ID fails on the second call.
-                operationExceptions.Add(operationID, true);
+                // Set rather than added, so a second exception under the same operation ID is tracked too.
+                operationExceptions[operationID] = true;
                 ExceptionTelemetry ex_t = new ExceptionTelemetry();
                 ex_t.Message = ex.Message;
                 ex_t.Exception = ex;

@@ -130,7 +130,7 @@ namespace GarmeTor
         public Error(CommonErrorInfo _commonErrorInfo, Exception exception, string errorSource) {
             commonErrorInfo = _commonErrorInfo;
             errorFields.Add("ContactName", errorSource);
-            errorFields.Add("ErrorSource", exception.TargetSite.Name);
+            errorFields.Add("ErrorSource", exception.TargetSite != null ? exception.TargetSite.Name : "");
             errorFields.Add("ErrorClass", exception.GetType().Name);
             errorFields.Add("ErrorText", exception.ToString());
         }

@@ -179,10 +179,10 @@ namespace GarmeTor.Tests
                     logger.StopOperation(operation);
                     logger.LogException(Thrown(), "office2", "token-1");
                     logger.LogExceptionWithOperationID(new ArgumentException("bad day"), "office2", "token-1", "op-7");
-                    Assert.Throws<ArgumentException>(() => logger.LogExceptionWithOperationID(new ArgumentException("again"), "office2", "token-1", "op-7"));
+                    logger.LogExceptionWithOperationID(new ArgumentException("again"), "office2", "token-1", "op-7");
                     Assert.True(logger.OperationExceptions["op-7"]);
                 }
-                for (int i = 0; i < 100 && ingestion.Lines.Count < 3; i++)
+                for (int i = 0; i < 100 && ingestion.Lines.Count < 4; i++)
                     Thread.Sleep(50);
                 string[] lines = ingestion.Lines.ToArray();
     
@@ -191,7 +191,8 @@ namespace GarmeTor.Tests
                     && l.Contains("Subkey=office2") && l.Contains("loginToken=token-1"));
                 Assert.Contains(lines, l => l.StartsWith("telemetry ExceptionData name='System.ArgumentException' message='bad day' properties: ")
                     && l.Contains("Subkey=office2") && l.Contains("loginToken=token-1") && l.Contains("OperationID=op-7"));
-                Assert.Equal(3, lines.Length);
+                Assert.Contains(lines, l => l.Contains("message='again'") && l.Contains("OperationID=op-7"));
+                Assert.Equal(4, lines.Length);
             }
         }
     }
