@@ -742,6 +742,13 @@ namespace GarmeTor.Data
 																	return result;
 																}
 																catch (SqlException ex) {
+																	// The connection is disposed before deciding whether to retry, so an error that is
+																	// not retried also releases it, and any begun transaction with it.
+																	try {
+																		result.connection.Dispose();
+																	}
+																	catch (Exception) {}
+
 																	if (ex.Number == 233 || ex.Number == 10054) {
 																		// Transport-level errors (e.g. #233 "A transport-level error has occurred when receiving results from the server.
 																		// (provider: Shared Memory Provider, error: 1302 - The pointer is not valid.)") are retried once on a new connection.
@@ -750,27 +757,40 @@ namespace GarmeTor.Data
 																		// A transport error gives one more attempt, with a
 																		// new connection and, if requested, a new
 																		// transaction. The failed connection is disposed
-																		// first so it is not leaked. Any failure in this
-																		// second attempt propagates.
-																		result.connection					= new Connection(MakeConnectionString(databaseSubkey));
-																		result.connection.Open();
+																		// first so it is not leaked. A failure in this second
+																		// attempt releases the new connection and propagates.
+																		try {
+																			result.connection					= new Connection(MakeConnectionString(databaseSubkey));
+																			result.connection.Open();
 
-																		if (isTransaction) {
-																			result.transaction				= result.connection.SqlConnection.BeginTransaction(IsolationLevel.ReadCommitted);
-																		}
-																		else {
-																			result.transaction				= null;
-																		}
+																			if (isTransaction) {
+																				result.transaction				= result.connection.SqlConnection.BeginTransaction(IsolationLevel.ReadCommitted);
+																			}
+																			else {
+																				result.transaction				= null;
+																			}
 
-																		// This command or transaction will be cleaned up when the result is disposed
-																		result.recordsAffected				= result.connection.ExecuteSql(commandType, result.transaction, sql, commandTimeout, parameters);
-																		return result;
+																			// This command or transaction will be cleaned up when the result is disposed
+																			result.recordsAffected				= result.connection.ExecuteSql(commandType, result.transaction, sql, commandTimeout, parameters);
+																			return result;
+																		}
+																		catch (Exception) {
+																			try {
+																				result.connection.Dispose();
+																			}
+																			catch (Exception) {}
+																			throw;
+																		}
 																	}
 																	else {
 																		throw;
 																	}
 																}
 																catch (Exception) {
+																	try {
+																		result.connection.Dispose();
+																	}
+																	catch (Exception) {}
 																	throw;
 																}
 															}

@@ -21,7 +21,9 @@ namespace GarmeTor.Data
 
         public void Dispose()
         {
-            _reader.Dispose();
+            // A second Dispose finds the reader already released.
+            if (_reader != null)
+                _reader.Dispose();
             _reader = null;
         }
 

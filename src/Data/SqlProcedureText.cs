@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Runtime.Serialization.Formatters;
 
@@ -158,13 +159,12 @@ namespace GarmeTor.Data
 		/// </summary>
 		public string GetAsCreateProcedureStatement()
 		{
-			// ParameterSpec is never null after the constructor. RETURNS is added only when a
-			// return type was given.
+			// ParameterSpec is never null after the constructor. A procedure takes no RETURNS
+			// clause, so the return type is not part of the statement.
 			return string.Format(
-				"CREATE PROCEDURE {0}  {1} {2} AS BEGIN \r\n{3}\r\nEND\r\n",
+				"CREATE PROCEDURE {0}  {1} AS BEGIN \r\n{2}\r\nEND\r\n",
 				StoredProcedureName,
 				ParameterSpec == null ? "" : ParameterSpec,
-				string.IsNullOrEmpty( ReturnType ) ? "" : " RETURNS " + ReturnType,
 				Sql );
 		}
 		#endregion
@@ -377,7 +377,7 @@ namespace GarmeTor.Data
 				{
 					paramsAsText = "";
 					// Number of values passed is less (support stored procedure wrapper calls that skip the default values)
-					string[] specParamsAsText = ParameterSpec.Split( ',' );
+					string[] specParamsAsText = SplitParameterSpec( ParameterSpec );
 					for( int i = 0; i < specParamsAsText.Length; i++ )
 					{
 						if( i < parameters.Length )
@@ -563,12 +563,21 @@ namespace GarmeTor.Data
 		// SECTION: Private Methods
 		//
 
+		/// <summary>
+		/// Splits a parameter spec at the commas between parameters, not at a comma inside
+		/// parentheses such as the one in DECIMAL(10,2).
+		/// </summary>
+		static private string[] SplitParameterSpec( string sqlParameterSpec )
+		{
+			return Regex.Split( sqlParameterSpec, @",(?![^(]*\))" );
+		}
+
 		#region private static void ParseParameterSpec( string sqlParameterSpec ) 
 		static private Dictionary<string, ParameterInfo> ParseParameterSpec( string sqlParameterSpec ) 
 		{
 			if( !string.IsNullOrEmpty( sqlParameterSpec ) )
 			{
-                string[] rawParams = sqlParameterSpec.Split(',');
+                string[] rawParams = SplitParameterSpec( sqlParameterSpec );
 
 				var paramInfo = new Dictionary<string, ParameterInfo>( rawParams.Length, StringComparer.OrdinalIgnoreCase );
 
@@ -582,7 +591,10 @@ namespace GarmeTor.Data
 					// XML.
 					bool isOutputParam = IsOutputParam( paramSpec, out newParamSpec );
 
-					string displayName = CalcUniqueNameFromSqlParameterSpec( newParamSpec, null, out sqlParameterSpecType );
+					// The default is removed too, so "@x XML = NULL" is still seen as XML.
+					string noDefault, unusedDefault;
+					IsOptionalParam( newParamSpec, out noDefault, out unusedDefault );
+					string displayName = CalcUniqueNameFromSqlParameterSpec( noDefault, null, out sqlParameterSpecType );
 					paramInfo.Add
 					(
 						displayName,
@@ -1026,7 +1038,7 @@ namespace GarmeTor.Data
 	    {
 		    if( !string.IsNullOrEmpty( sqlParameterSpec ) )
 		    {
-			    string[] rawParams = sqlParameterSpec.Split(',');
+			    string[] rawParams = SplitParameterSpec( sqlParameterSpec );
 
                 var trimmedParams = new string[rawParams.Length];
 				
@@ -1054,7 +1066,7 @@ namespace GarmeTor.Data
 				ValidateSqlIdentifierChacters( uniquifier );
 
                 var rawParamsListBlder = new StringBuilder();
-                string[] rawParams = sqlParameterSpec.Split(',');
+                string[] rawParams = SplitParameterSpec( sqlParameterSpec );
 
 				int countOfRequiredParams = 0;
 				int countOfParams = 0;
@@ -1206,7 +1218,7 @@ namespace GarmeTor.Data
 				ValidateSqlIdentifierChacters( uniquifier );
 
 				var rawParamsListBldr = new StringBuilder();
-				string[] rawParams = sqlParameterSpec.Split(',');
+				string[] rawParams = SplitParameterSpec( sqlParameterSpec );
 
 				int countOfRequiredParams = 0;
 				int countOfParams = 0;

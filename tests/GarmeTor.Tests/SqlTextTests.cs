@@ -17,7 +17,7 @@ namespace GarmeTor.Tests
         public void StoredProcedureTextCreatesDropsAndCalls()
         {
             var proc = StoredProc();
-            Assert.Equal("CREATE PROCEDURE dbo.AddUp  @a INT, @b INT = 5  RETURNS INT AS BEGIN \r\nSELECT @a + @b\r\nEND\r\n", proc.GetAsCreateProcedureStatement());
+            Assert.Equal("CREATE PROCEDURE dbo.AddUp  @a INT, @b INT = 5 AS BEGIN \r\nSELECT @a + @b\r\nEND\r\n", proc.GetAsCreateProcedureStatement());
             Assert.Equal("DROP PROCEDURE dbo.AddUp", proc.GetAsDropProcedureStatement());
             Assert.Equal("exec dbo.AddUp @a, @b", proc.GetAsCallSql(false, new[] { new SqlParameter("@a", 1), new SqlParameter("@b", 2) }));
 
@@ -91,6 +91,12 @@ namespace GarmeTor.Tests
             Assert.Equal("<r/>", parameters[1].Value);
             Assert.Equal(ParameterDirection.InputOutput, parameters[2].Direction);
             Assert.Equal(DBNull.Value, parameters[2].Value);
+
+            Assert.Equal(SqlDbType.Xml, SqlProcedureText.CreateSqlParameters("@x XML = NULL", "<r/>")[0].SqlDbType);
+            // A comma inside a type's parentheses does not end the parameter.
+            Assert.Equal(new[] { "@p", "@n" }, Array.ConvertAll(SqlProcedureText.CreateSqlParameters("@p DECIMAL(10,2), @n INT", 1.5m, 2), p => p.ParameterName));
+            Assert.Equal("DECLARE @u$p DECIMAL(10,2) SET @u$p = 1.5 \r\nDECLARE @u$n INT SET @u$n = 2 \r\n\r\nSELECT @u$p * @u$n\r\n\r\n",
+                new SqlProcedureText(SqlProcedureText.CallMechanism.AdHocSql, "Mul", "@p DECIMAL(10,2), @n INT", null, "SELECT @p * @n").GetAsEmbeddedCallSql("u", "1.5", "2"));
 
             var given = new SqlParameter("@mine", 7);
             Assert.Same(given, SqlProcedureText.CreateSqlParameters("@a INT", given)[0]);
