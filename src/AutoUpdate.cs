@@ -179,14 +179,15 @@ namespace GarmeTor
 
 			args = args.Trim();
 
-			Process nextInstance = Process.Start(new ProcessStartInfo(exePath, args)
+			using (Process nextInstance = Process.Start(new ProcessStartInfo(exePath, args)
 			{
 				UseShellExecute = false
-			});
+			}))
+			{
+				nextInstance.WaitForExit();
 
-			nextInstance.WaitForExit();
-
-			return nextInstance.ExitCode;
+				return nextInstance.ExitCode;
+			}
 		}
 
 		// This pulls down the latest version of the .exe, saving it and returning the path to the newly-saved .exe

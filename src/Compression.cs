@@ -55,8 +55,9 @@ namespace GarmeTor
             // first check the header and read the time stamp
 
             // the ID is at the beginning of the stream
-            byte[] idBytes = new byte[4];
-            inStream.Read(idBytes, 0, 4);
+            // BinaryReader reads until it has every byte asked for, however few each Read gives.
+            BinaryReader header = new BinaryReader(inStream);
+            byte[] idBytes = header.ReadBytes(4);
     
             string id = Encoding.ASCII.GetString(idBytes);
             if (id != "nxz0") {
@@ -64,9 +65,7 @@ namespace GarmeTor
 			}
 
 			// Read out time stamp from beginning of the stream
-			byte[] timeBytes = new byte[sizeof(long)];
-			inStream.Read(timeBytes, 0, sizeof(long));
-			long ticks = BitConverter.ToInt64(timeBytes, 0);
+			long ticks = header.ReadInt64();
 
 			using (GZipStream decompressionStream = new GZipStream(inStream,CompressionMode.Decompress)) {
 				ProcessStreams(decompressionStream, outStream);
@@ -138,22 +137,27 @@ namespace GarmeTor
 
 		public static void ZipCompress(string inputFile, string outputFile)
 		{
-			ZipOutputStream zipOut = new ZipOutputStream(File.Create(outputFile));
-			FileInfo fileInfo = new FileInfo(inputFile);
-			ZipEntry entry = new ZipEntry(fileInfo.Name);
+			using (ZipOutputStream zipOut = new ZipOutputStream(File.Create(outputFile)))
+			{
+				FileInfo fileInfo = new FileInfo(inputFile);
+				ZipEntry entry = new ZipEntry(fileInfo.Name);
 
-			FileStream fileIn = File.OpenRead(inputFile);
-			byte[] buffer = new byte[Convert.ToInt32(fileIn.Length)];
-			fileIn.Read(buffer,0, (int)fileIn.Length);
+				byte[] buffer;
+				using (FileStream fileIn = File.OpenRead(inputFile))
+				{
+					buffer = new byte[Convert.ToInt32(fileIn.Length)];
+					fileIn.Read(buffer,0, (int)fileIn.Length);
 
-			entry.DateTime = fileInfo.LastWriteTime;
-			entry.Size = fileIn.Length;
-			fileIn.Close();
+					entry.DateTime = fileInfo.LastWriteTime;
+					entry.Size = fileIn.Length;
+					fileIn.Close();
+				}
 
-			zipOut.PutNextEntry(entry);
-			zipOut.Write(buffer, 0,buffer.Length);
-			zipOut.Finish();
-			zipOut.Close();
+				zipOut.PutNextEntry(entry);
+				zipOut.Write(buffer, 0,buffer.Length);
+				zipOut.Finish();
+				zipOut.Close();
+			}
 		}
 
         public enum SevenZipExitCodes {

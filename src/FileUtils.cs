@@ -13,7 +13,7 @@ namespace GarmeTor
     {
         public static string GetRelativePath(string FullPath, string Root)
         {
-            if (FullPath.IndexOf(Root, StringComparison.OrdinalIgnoreCase) >= 0)
+            if (FullPath.StartsWith(Root, StringComparison.OrdinalIgnoreCase))
             {
                 FullPath = FullPath.Substring(Root.Length);
             }
@@ -77,9 +77,10 @@ namespace GarmeTor
             int     BytesRead   = 0;
             const int bufSize   = 8192;
             byte[]  buffer      = new byte[bufSize];
-            while (BytesRead < Source.Length)
+            int     BytesJustRead;
+            // Reads to the end of the source from where it stands, without asking its length.
+            while ((BytesJustRead = Source.Read(buffer, 0, bufSize)) > 0)
             {
-                int BytesJustRead = Source.Read(buffer, 0, bufSize);
                 Dest.Write(buffer, 0, BytesJustRead);
                 BytesRead += BytesJustRead;
             }
@@ -621,7 +622,7 @@ namespace GarmeTor
                 FileInfo fileFullInfo = new FileInfo(FileNameFld);
                 Ext = fileFullInfo.Extension;
                 destinationFolder = fileFullInfo.DirectoryName;
-                FileNameDest = Ext.Length == 0 ? fileFullInfo.Name : fileFullInfo.Name.Replace(Ext, string.Empty);
+                FileNameDest = Ext.Length == 0 ? fileFullInfo.Name : fileFullInfo.Name.Substring(0, fileFullInfo.Name.Length - Ext.Length);
             }
             else
             {

@@ -216,6 +216,12 @@ namespace GarmeTor.Tests
             Assert.Equal(data, FileUtils.ReadFully(new MemoryStream(data), 7));
             Assert.Equal(data, FileUtils.ReadFully(new MemoryStream(data), 100));
             Assert.Equal(data, FileUtils.ReadFully(new MemoryStream(data)));
+            // A source that cannot tell its length, such as a decompressing stream, is copied to its end.
+            var packed = new MemoryStream();
+            Compression.GZipCompress(new MemoryStream(data), packed);
+            var copied = new MemoryStream();
+            FileUtils.CopyStream(new System.IO.Compression.GZipStream(new MemoryStream(packed.ToArray()), System.IO.Compression.CompressionMode.Decompress), copied);
+            Assert.Equal(data, copied.ToArray());
 
             using (var dir = new TempFolder())
             {
