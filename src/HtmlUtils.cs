@@ -63,21 +63,28 @@ namespace GarmeTor
             XmlNodeList nodes = doc.SelectNodes("//a");
             for (int i = 0; i < nodes.Count; i++) {
                 XmlNode current = nodes[i];
-                // Every anchor must carry nxdetailid, nxdataid and href attributes; a missing one
-                // makes the indexer return null and this line throws.
-                current.Attributes["nxdetailid"].Value = "-1";
-                current.Attributes["nxdataid"].Value = "-1";
-                current.Attributes["href"].Value = "nexguid://" + Guid.NewGuid().ToString();
+                // Only the attributes an anchor carries are replaced; an ordinary link may lack some.
+                SetAttributeIfPresent(current, "nxdetailid", "-1");
+                SetAttributeIfPresent(current, "nxdataid", "-1");
+                SetAttributeIfPresent(current, "href", "nexguid://" + Guid.NewGuid().ToString());
             }
             // XPath is case-sensitive, so upper-case anchor tags are handled in a separate pass.
             nodes = doc.SelectNodes("//A");
             for (int i = 0; i < nodes.Count; i++) {
                 XmlNode current = nodes[i];
-                current.Attributes["nxdetailid"].Value = "-1";
-                current.Attributes["nxdataid"].Value = "-1";
-                current.Attributes["href"].Value = "nexguid://" + Guid.NewGuid().ToString();
+                SetAttributeIfPresent(current, "nxdetailid", "-1");
+                SetAttributeIfPresent(current, "nxdataid", "-1");
+                SetAttributeIfPresent(current, "href", "nexguid://" + Guid.NewGuid().ToString());
             }
             return XmlToHtml(doc, "<nxconvert>", "</nxconvert>");
+        }
+
+        private static void SetAttributeIfPresent(XmlNode node, string name, string value)
+        {
+            XmlAttribute attribute = node.Attributes[name];
+            if (attribute != null) {
+                attribute.Value = value;
+            }
         }
 
         // Convert an XML document into HTML, using the xmlHeader and xmlFooter to remove before/after the contents.  Replace any whites spaces

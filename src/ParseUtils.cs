@@ -80,10 +80,16 @@ namespace GarmeTor
             Type t = typeof(T);
             if (t.IsEnum) {
                 if (value is string) {
-                    // Parsing is case-sensitive, and a string that names no member throws
-                    // ArgumentException even when exceptionIfUndefined is false, so the
-                    // default-value overload does not catch bad names.
-                    ans = Enum.Parse(t, (string)value, false);
+                    // Parsing is case-sensitive. A string that names no member throws
+                    // ArgumentException only when exceptionIfUndefined is set; otherwise it
+                    // counts as undefined.
+                    try {
+                        ans = Enum.Parse(t, (string)value, false);
+                    }
+                    catch (ArgumentException) when (!exceptionIfUndefined) {
+                        ans = null;
+                        return false;
+                    }
                 }
                 else {
                     // A number is converted even if no member has that value; for example 7 with

@@ -151,9 +151,9 @@ namespace GarmeTor
 
 							while (!isFindingParam && hasParameterElements)
 							{
-								if (p.Name.Equals(soapBodyNode.Name, StringComparison.InvariantCulture))
+								if (p.Name.Equals(soapBodyNode.LocalName, StringComparison.InvariantCulture))
 								{
-									args[currentParam] = FromXml(p.ParameterType, soapBodyNode.OuterXml, soapBodyNode.Name, soapBodyNode.NamespaceURI);
+									args[currentParam] = FromXml(p.ParameterType, soapBodyNode.OuterXml, soapBodyNode.LocalName, soapBodyNode.NamespaceURI);
 									currentParam++;
 									hasParameterElements = soapBodyNode.MoveToNext();
 
@@ -242,7 +242,7 @@ namespace GarmeTor
 			{
 				if (observeException != null)
 				{
-					observeException(ex.InnerException);
+					observeException(ex);
 				}
 				return GenerateSoapFaultXml(ex, false);
 			}
@@ -768,7 +768,8 @@ namespace GarmeTor
 		/// </summary>
 		public static string GetMethodNameFromSoapUrl(string url)
 		{
-			if (!string.IsNullOrWhiteSpace(url?.TrimEnd(new char[] { '/', ' ' })))
+			url = url?.TrimEnd(new char[] { '/', ' ' });
+			if (!string.IsNullOrWhiteSpace(url))
 			{
 				var methodUri = new Uri(url);
 				if (methodUri != null && methodUri.Segments != null)

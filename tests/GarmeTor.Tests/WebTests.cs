@@ -38,6 +38,8 @@ namespace GarmeTor.Tests
                 Assert.Matches("^nexguid://[0-9a-f-]{36}$", link.GetAttribute("href"));
             }
             Assert.Equal(2, doc.SelectNodes("//a|//A").Count);
+            // An ordinary link carries only an href, and only that is replaced.
+            Assert.Matches("^<p><a href=\"nexguid://[0-9a-f-]{36}\">three</a></p>$", HtmlUtils.GetDereferencedXml("<p><a href=\"http://example.test/\">three</a></p>"));
         }
 
         [Fact]
@@ -77,6 +79,10 @@ namespace GarmeTor.Tests
             string none = Soap11Helper.GenerateSoapRequestXml(Uri, "Greet", new string[0], new object[0]);
             Assert.Equal("Hello nobody", Soap11Helper.FromXml<string>(Soap11Helper.ParseSoapResponseNode(Soap11Helper.CallMethod(typeof(Calculator), none), Uri, "Greet").FirstChild));
 
+            // Parameter elements with a namespace prefix are found by their local name.
+            string prefixed = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><m:Add xmlns:m=\"" + Uri + "\"><m:a>2</m:a><m:b>3</m:b></m:Add></soap:Body></soap:Envelope>";
+            Assert.Equal(5, Soap11Helper.FromXml<int>(Soap11Helper.ParseSoapResponseNode(Soap11Helper.CallMethod(typeof(Calculator), prefixed), Uri, "Add").FirstChild));
+
             Assert.Throws<Exception>(() => Soap11Helper.GenerateSoapRequestXml(Uri, "Add", new[] { "a" }, new object[] { 1, 2 }));
             Assert.Throws<Exception>(() => Soap11Helper.GenerateSoapRequestXml(Uri, "Add", new[] { "a", "b" }, new object[] { 1 }));
         }
@@ -92,6 +98,8 @@ namespace GarmeTor.Tests
             Exception observed = null;
             string refused = Soap11Helper.CallMethodObserved(typeof(Calculator), Soap11Helper.GenerateSoapRequestXml(Uri, "Refuse", new string[0], new object[0]), e => observed = e);
             Assert.IsType<GarmeTorException>(observed);
+            Soap11Helper.CallMethodObserved(typeof(Calculator), "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"/>", e => observed = e);
+            Assert.IsType<NullReferenceException>(observed);
             var fault = Assert.Throws<SoapException>(() => Soap11Helper.ParseSoapResponseNode(refused, Uri, "Refuse"));
             Assert.Equal(SoapException.ClientFaultCode, fault.Code);
             Assert.Equal("Refuse", fault.Actor);
@@ -178,7 +186,9 @@ namespace GarmeTor.Tests
             Assert.Equal(Color.Red, ParseUtils.ParseEnum<Color>("Red"));
             Assert.Throws<OverflowException>(() => ParseUtils.ParseEnum<Color>(7));
             Assert.Equal(Color.Green, ParseUtils.ParseEnum(7, Color.Green));
-            Assert.Throws<ArgumentException>(() => ParseUtils.ParseEnum("Blue", Color.Green));
+            Assert.Equal(Color.Green, ParseUtils.ParseEnum("Blue", Color.Green));
+            Assert.Equal(Color.Red, ParseUtils.ParseEnum("green", Color.Red));
+            Assert.Throws<ArgumentException>(() => ParseUtils.ParseEnum<Color>("Blue"));
             Assert.Throws<ArgumentException>(() => ParseUtils.ParseEnum<int>(1));
         }
     }
