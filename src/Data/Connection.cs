@@ -742,13 +742,6 @@ namespace GarmeTor.Data
 																	return result;
 																}
 																catch (SqlException ex) {
-																	// The connection is disposed before deciding whether to retry, so an error that is
-																	// not retried also releases it, and any begun transaction with it.
-																	try {
-																		result.connection.Dispose();
-																	}
-																	catch (Exception) {}
-
 																	if (ex.Number == 233 || ex.Number == 10054) {
 																		// Transport-level errors (e.g. #233 "A transport-level error has occurred when receiving results from the server.
 																		// (provider: Shared Memory Provider, error: 1302 - The pointer is not valid.)") are retried once on a new connection.
@@ -783,6 +776,12 @@ namespace GarmeTor.Data
 																		}
 																	}
 																	else {
+																		// An error that is not retried releases the connection, and any begun
+																		// transaction with it.
+																		try {
+																			result.connection.Dispose();
+																		}
+																		catch (Exception) {}
 																		throw;
 																	}
 																}
