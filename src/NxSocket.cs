@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 
-using SocketClient = System.Net.Sockets.Socket;
-
 
 namespace GarmeTor
 {
@@ -168,7 +166,7 @@ namespace GarmeTor
 			PACKET_TYPE_NO_OP_RESPONSE
 		};
 
-		protected SocketClient socket;
+		protected Socket socket;
 		private bool disposed;
 
 		public NxSocket()
@@ -211,7 +209,7 @@ namespace GarmeTor
 		{
 			var endpoint = new IPEndPoint(System.Net.IPAddress.Parse(ipAddress), port);
 
-			socket = new SocketClient(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+			socket = new Socket(endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
 			socket.SendTimeout = sendTimeout;
 			socket.ReceiveTimeout = recvTimeout;
 			socket.NoDelay = true;
