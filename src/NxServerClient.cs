@@ -39,8 +39,8 @@ namespace GarmeTor {
         /// call, and every refresh and alert calls it.
         /// </summary>
         private uint GetIP32() {
-            var VarIPHostEntry = Dns.GetHostEntry(Dns.GetHostName());
-            foreach (var item in VarIPHostEntry.AddressList)
+            var hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+            foreach (var item in hostEntry.AddressList)
                 if (item.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     return BitConverter.ToUInt32(item.GetAddressBytes(), 0);
             return 0;
@@ -498,13 +498,13 @@ namespace GarmeTor {
             var details = new TableCheckerDetails();
             // The detail IDs 1-8 are positional keys the server maps to fields. Keep each number
             // paired with the same field.
-            details.Add((UInt16)1, appointmentID);
-            details.Add((UInt16)2, startTime);
-            details.Add((UInt16)3, endTime);
-            details.Add((UInt16)4, status);
-            details.Add((UInt16)5, showState);
-            details.Add((UInt16)6, patientID);
-            details.Add((UInt16)7, locationID);
+            details.Add(1, appointmentID);
+            details.Add(2, startTime);
+            details.Add(3, endTime);
+            details.Add(4, status);
+            details.Add(5, showState);
+            details.Add(6, patientID);
+            details.Add(7, locationID);
             // The resource IDs are sent as one space-separated string, for example {3,7} becomes
             // "3 7". A null or empty list sends an empty string.
             var resourceString = "";
@@ -516,7 +516,7 @@ namespace GarmeTor {
                 }
             }
             resourceString = resourceString.Trim();
-            details.Add((UInt16)8, resourceString);
+            details.Add(8, resourceString);
 
             RefreshTable(RefreshTableType.AppointmentsT, appointmentID, details);
         }
@@ -528,10 +528,10 @@ namespace GarmeTor {
         public void RefreshRoomAppointmentTable(Int32 RoomAppointmentID, Int32 RoomID, Int32 AppointmentID, Int32 StatusID)
         {
             var details = new TableCheckerDetails();
-            details.Add((UInt16)1, RoomAppointmentID);
-            details.Add((UInt16)2, RoomID);
-            details.Add((UInt16)3, AppointmentID);
-            details.Add((UInt16)4, StatusID);
+            details.Add(1, RoomAppointmentID);
+            details.Add(2, RoomID);
+            details.Add(3, AppointmentID);
+            details.Add(4, StatusID);
 
             RefreshTable(RefreshTableType.RoomAppointmentsT, RoomAppointmentID, details);
         }
@@ -546,11 +546,11 @@ namespace GarmeTor {
         public void RefreshMailSentTable(Int32 personID, Int32 mailSentID, MailSent_PhotoStatus photoStatus)
         {
             var details = new TableCheckerDetails();
-            details.Add((UInt16)1, personID);
-            details.Add((UInt16)2, mailSentID);
+            details.Add(1, personID);
+            details.Add(2, mailSentID);
             // The enum is sent as its numeric value starting at 1, so IsPhoto=1, IsNonPhoto=2 and
             // Unknown=3.
-            details.Add((UInt16)3, Convert.ToInt32(photoStatus));
+            details.Add(3, Convert.ToInt32(photoStatus));
 
             RefreshTable(RefreshTableType.MailSent, mailSentID, details);
         }
@@ -567,9 +567,9 @@ namespace GarmeTor {
         public void RefreshAppointmentRequestTable(Int32 requestID, AppointmentRequest_Action action)
         {
             var details = new TableCheckerDetails();
-            details.Add((UInt16)1, requestID);
+            details.Add(1, requestID);
             // The action is sent as 1 for Add or 2 for Delete.
-            details.Add((UInt16)2, Convert.ToInt32(action));
+            details.Add(2, Convert.ToInt32(action));
 
             RefreshTable(RefreshTableType.AppointmentRequestT, requestID, details);
         }
@@ -587,11 +587,11 @@ namespace GarmeTor {
         public void RefreshTodoTable(Int32 taskID, Int32 personID, Int32 userAssignedID, Todo_Status todoStatus)
         {
             var details = new TableCheckerDetails();
-            details.Add((UInt16)1, taskID);
-            details.Add((UInt16)2, personID);
-            details.Add((UInt16)3, userAssignedID);
+            details.Add(1, taskID);
+            details.Add(2, personID);
+            details.Add(3, userAssignedID);
             // The status is sent as its number: Deleted=1, Changed=2, Added=3.
-            details.Add((UInt16)4, Convert.ToInt32(todoStatus));
+            details.Add(4, Convert.ToInt32(todoStatus));
 
             RefreshTable(RefreshTableType.TodoList, taskID, details);
         }
