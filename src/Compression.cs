@@ -114,7 +114,7 @@ namespace GarmeTor
             using (MemoryStream inms = new MemoryStream(compressedBuffer)) {
                 using (GZipStream gzs = new GZipStream(inms, CompressionMode.Decompress)) {
                     using (MemoryStream outms = new MemoryStream()) {
-                        byte[] buffer = new byte[4096];
+                        byte[] buffer = new byte[bufferSize];
                         int size;
 
                         while ((size = gzs.Read(buffer, 0, buffer.Length)) != 0) {
@@ -179,15 +179,15 @@ namespace GarmeTor
             ,string targetRootDirectory /* directory to extract into, which gets root folder added as subfolder */
             , UnZipFlags flags) {
             FastZip fz = new FastZip();
-            FastZip.Overwrite overwrite1 = FastZip.Overwrite.Never;
+            FastZip.Overwrite overwrite = FastZip.Overwrite.Never;
             if ((flags & UnZipFlags.OverwriteExistingFiles) != 0) {
-                overwrite1 = FastZip.Overwrite.Always;
+                overwrite = FastZip.Overwrite.Always;
             }
             bool restoreDateTime = true;
             string fileFilter = null /*include all files (null regex) */;
             string directoryFilter = null /*include all folders (null regex) */;
 
-            fz.ExtractZip(zipFilePath, targetRootDirectory, overwrite1, null /* no confirm overwrite callback */, fileFilter, directoryFilter, restoreDateTime /*restore file times*/);
+            fz.ExtractZip(zipFilePath, targetRootDirectory, overwrite, null /* no confirm overwrite callback */, fileFilter, directoryFilter, restoreDateTime /*restore file times*/);
         }
 
         public static async Task<bool> SevenZipDecompressEmbeddedResourceArchiveAsync(
