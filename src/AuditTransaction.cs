@@ -214,10 +214,7 @@ namespace GarmeTor
             sqlTran += sqlText;
             foreach (SqlParameter p in sqlParams)
             {
-                SqlParameter newParam = new SqlParameter();
-                newParam = p;
-
-                paramList.AddLast(newParam);
+                paramList.AddLast(p);
             }
 
             sqlText.Length = 0;
@@ -229,10 +226,7 @@ namespace GarmeTor
             sbSqlTran.Append(sqlText);
             foreach (SqlParameter p in sqlParams)
             {
-                SqlParameter newParam = new SqlParameter();
-                newParam = p;
-
-                paramList.AddLast(newParam);
+                paramList.AddLast(p);
             }
 
             sqlText.Length = 0;

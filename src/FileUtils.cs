@@ -264,8 +264,7 @@ namespace GarmeTor
             }
             else
             {
-                System.Collections.ArrayList fileList = new System.Collections.ArrayList();
-                fileList = ReadAllFileTree(sFolder, filters, SubFld);
+                System.Collections.ArrayList fileList = ReadAllFileTree(sFolder, filters, SubFld);
                 return (string[])fileList.ToArray(typeof(string));
             }
         }

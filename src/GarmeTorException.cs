@@ -52,8 +52,7 @@ namespace GarmeTor
 			XmlDocument doc = new XmlDocument();
 			XmlElement root = doc.CreateElement("detail");
 
-			Type ex = GetType();
-			XmlElement errorElement = this.GenerateErrorElement(doc, ex);
+			XmlElement errorElement = this.GenerateErrorElement(doc, GetType());
 			root.AppendChild(errorElement);
 
 			return new SoapException(this.errorMessage,
