@@ -187,7 +187,7 @@ namespace GarmeTor
 		/// </summary>
 		private static string GetBrowserCapabilitiesString(HttpBrowserCapabilities hbcBrowser)
 		{
-			StringBuilder sbBrowser = new StringBuilder();;
+			StringBuilder sbBrowser = new StringBuilder();
 
 			sbBrowser.Append("Type: " + hbcBrowser.Type + ", ");
 			sbBrowser.Append(hbcBrowser.Browser + " on " + hbcBrowser.Platform);

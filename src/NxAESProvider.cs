@@ -65,7 +65,7 @@ namespace GarmeTor
             }
 
             if (key.Length * 8 != provider.KeySize)
-            { throw new Exception(string.Format(string.Format("NxAESProvider called with an invalid key. Specified key size: {0}, Provided key length: {1}", provider.KeySize, key.Length))); }
+            { throw new Exception(string.Format("NxAESProvider called with an invalid key. Specified key size: {0}, Provided key length: {1}", provider.KeySize, key.Length)); }
 
             key = PrepareKey(key);
 
