@@ -183,9 +183,9 @@ namespace GarmeTor.Data
                 if (this._Value != null)
                 {
                     // Lists/Arrays are used as inputs for IN () clauses in SQL
-                    ICollection IList = this._Value as ICollection;
+                    ICollection collection = this._Value as ICollection;
                     string sqlValue;
-                    if (IList == null)
+                    if (collection == null)
                     {
                         sqlValue = this._Value.ToString();
                     }
@@ -193,13 +193,13 @@ namespace GarmeTor.Data
                     {
                         StringBuilder myBuilder = new StringBuilder();
 
-                        foreach (object Value in IList)
+                        foreach (object item in collection)
                         {
                             if (myBuilder.Length > 0)
                             {
                                 myBuilder.Append(",");
                             }
-                            myBuilder.Append(Value.ToString());
+                            myBuilder.Append(item.ToString());
                         }
 
                         if (myBuilder.Length == 0)
@@ -269,9 +269,9 @@ namespace GarmeTor.Data
                 if (this._Value != null)
                 {
                     // Lists/Arrays are used as inputs for IN () clauses in SQL
-                    ICollection IList = this._Value as ICollection;
+                    ICollection collection = this._Value as ICollection;
                     string sqlValue;
-                    if (IList == null)
+                    if (collection == null)
                     {
                         sqlValue = this._Value.ToString();
                     }
@@ -279,13 +279,13 @@ namespace GarmeTor.Data
                     {
                         StringBuilder myBuilder = new StringBuilder();
 
-                        foreach (object Value in IList)
+                        foreach (object item in collection)
                         {
                             if (myBuilder.Length > 0)
                             {
                                 myBuilder.Append(",");
                             }
-                            myBuilder.Append(Value.ToString());
+                            myBuilder.Append(item.ToString());
                         }
 
                         if (myBuilder.Length == 0)
