@@ -74,7 +74,6 @@ namespace GarmeTor
 
         public static void CopyStream(Stream Source, Stream Dest)
         {
-            int     BytesRead   = 0;
             const int bufSize   = 8192;
             byte[]  buffer      = new byte[bufSize];
             int     BytesJustRead;
@@ -82,7 +81,6 @@ namespace GarmeTor
             while ((BytesJustRead = Source.Read(buffer, 0, bufSize)) > 0)
             {
                 Dest.Write(buffer, 0, BytesJustRead);
-                BytesRead += BytesJustRead;
             }
         }
 
